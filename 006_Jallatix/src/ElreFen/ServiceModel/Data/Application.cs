@@ -1,0 +1,14 @@
+using ServiceStack;
+using ServiceStack.DataAnnotations;
+
+namespace ElreFen.ServiceModel.Data
+{
+    /// <summary>
+    /// An application that seats and trials are bought for.
+    /// </summary>
+    public class Application
+    {
+        public virtual int ApplicationId { get; set; }
+        public virtual string Name { get; set; }
+    }
+}

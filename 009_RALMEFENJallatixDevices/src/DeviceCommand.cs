@@ -1,0 +1,13 @@
+using RALMEFEN.Devices;
+
+namespace RALMEFEN.Jallatix.Devices
+{
+    /// <summary>
+    /// Plain holder that pairs a command with its payload.
+    /// </summary>
+    public class DeviceCommand : ICommand
+    {
+        public object Command { get; set; }
+        public object Data { get; set; }
+    }
+}

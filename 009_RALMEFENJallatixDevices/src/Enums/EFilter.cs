@@ -1,0 +1,10 @@
+namespace RALMEFEN.Jallatix.Devices.Enums;
+
+/// <summary>
+/// Reading is 0 and Peak is 1.
+/// </summary>
+public enum EFilter
+{
+	Reading,
+	Peak
+}

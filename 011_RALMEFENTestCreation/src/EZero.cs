@@ -1,0 +1,25 @@
+namespace RALMEFEN.Test.Creation
+{
+    /// <summary>
+    /// Options used to determine which "zeroing" functions should be performed on a data source.
+    /// </summary>
+    public enum EZero
+    {
+        /// <summary>
+        /// Flag values; All is Measurement and Peak combined, so 0x1 | 0x2 = 0x3.
+        /// </summary>
+        None = 0,
+        /// <summary>
+        /// Re-baseline to measurement
+        /// </summary>
+        Measurement = 0x01,
+        /// <summary>
+        /// Re-baseline to peak
+        /// </summary>
+        Peak = 0x02,
+        /// <summary>
+        /// Re-baseline all values for the data source
+        /// </summary>
+        All = 0x3
+    }
+}
