@@ -109,9 +109,8 @@ namespace Cyrivik.ErrorCollection
                     var logFiles = appLogDirectory.GetFiles();
 
                     // The 30-day cut-off is based on last access, not last write, so a file that
-                    // was only opened recently is still included. LastAccessTime is local while
-                    // UtcNow is UTC, so the cut-off shifts by the local UTC offset.
-                    foreach (var file in logFiles.Where(f => f.LastAccessTime >= DateTime.UtcNow.AddDays(-30)))
+                    // was only opened recently is still included.
+                    foreach (var file in logFiles.Where(f => f.LastAccessTimeUtc >= DateTime.UtcNow.AddDays(-30)))
                     {
                         // An empty pattern string goes with a single file entry.
                         this.FileSystemData.Add(new FileSystemData(file, false), string.Empty);

@@ -134,9 +134,9 @@ namespace Cyrivik.ErrorCollection
                 RK.Close();
                 CurVers = CurVers.Replace(my_MSApplicationType, "");
                 CurVers = CurVers.Replace(".", "");
-                // Enum.GetName returns null when no MSOfficeVersion member has this number, so the
-                // report line then ends after the tab.
-                return Enum.GetName(typeof(MSOfficeVersion), Convert.ToInt32(CurVers));
+                // A number no MSOfficeVersion member has, or a remainder that is no number, gives
+                // null, so the report line then ends after the tab.
+                return int.TryParse(CurVers, out var version) ? Enum.GetName(typeof(MSOfficeVersion), version) : null;
             }
         }
 
