@@ -17,6 +17,7 @@ namespace RALMEFEN.Test.Creation
         /// Changes the strain rate.
         /// </summary>
         StrainRate = 2,
+        Constant = 3,
     }
 
 }

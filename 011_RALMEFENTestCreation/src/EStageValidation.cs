@@ -48,6 +48,8 @@ namespace RALMEFEN.Test.Creation
         /// </summary>
         InvalidGripSeparationVariable = 31,
         InvalidDatumLoadReportVariable = 32, 
-        InvalidLiftPosition = 33
+        InvalidLiftPosition = 33,
+        InvalidValue = 34,
+        Success = StageOK
     }
 }

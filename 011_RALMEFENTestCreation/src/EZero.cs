@@ -20,6 +20,19 @@ namespace RALMEFEN.Test.Creation
         /// <summary>
         /// Re-baseline all values for the data source
         /// </summary>
-        All = 0x3
+        All = 0x3,
+        NONE = None,
+        Zero = Measurement,
+        Zero_then_Peak = All,
+        /// <summary>
+        /// Gauge zero options, sent to the gauge as their values.
+        /// </summary>
+        ArbitraryReading = 1,
+        FreshReading = 3,
+        GlobalZeroOffset = 4,
+        BUD = 5,
+        BOTH = 6,
+        ZeroPropload = 7,
+        Auto = 8
     }
 }

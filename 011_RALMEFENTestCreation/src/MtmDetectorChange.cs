@@ -46,7 +46,13 @@ namespace RALMEFEN.Test.Creation
             /// <summary>
             /// Drop to defined limit value
             /// </summary>
-            DropToValue
+            DropToValue,
+            Delta,
+            DropBelowLevel,
+            DropPercentage,
+            PercentOfCurrentValue,
+            BreakDetector,
+            Percentage
         }
         public EChangeType ChangeType { get; set; }
         public MtmParameter ChangeValue { get; set; }

@@ -3,7 +3,6 @@ using StandardUnits;
 using RALMEFEN.Test.Common;
 using System;
 using TypedUnits;
-using TypedUnits.Extensions;
 
 
 namespace RALMEFEN.Test.Creation
@@ -18,6 +17,7 @@ namespace RALMEFEN.Test.Creation
             Boolean,   // In place of Float when applicable
             Variable,  // e.g. "ChangeValue", "ThresholdValue", "PeakLoadPercent"
             Quantity,  // e.g. Amount("35MPa")
+            Percentage,
         }
         /// <summary>
         /// Converts value to the fixed unit each subclass sends. It throws UnitConversionException

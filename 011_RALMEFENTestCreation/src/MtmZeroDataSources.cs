@@ -12,6 +12,10 @@ namespace RALMEFEN.Test.Creation
     {
         public MtmZeroDataSources() : base() { }
 
+        // Deserialize constructor
+        protected MtmZeroDataSources(System.Runtime.Serialization.SerializationInfo info,
+            System.Runtime.Serialization.StreamingContext context) : base(info, context) { }
+
         public MtmZeroDataSources(IEnumerable<DataSourceDescriptor> ds) : base()
         {
             // A null or empty sequence gives an empty map.

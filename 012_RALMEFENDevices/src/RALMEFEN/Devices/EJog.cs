@@ -1,0 +1,7 @@
+namespace RALMEFEN.Devices;
+
+public enum EJog
+{
+    Up,
+    Down
+}

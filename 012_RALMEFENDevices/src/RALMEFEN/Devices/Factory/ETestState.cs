@@ -1,0 +1,8 @@
+namespace RALMEFEN.Devices.Factory;
+
+public enum ETestState
+{
+    Ready,
+    InProgress,
+    Completed
+}

@@ -1,0 +1,6 @@
+namespace RALMEFEN.Devices.Factory;
+
+public interface IFactoryConfiguration
+{
+    IFactoryTest Test { get; }
+}

@@ -1,0 +1,6 @@
+namespace RALMEFEN.Devices;
+
+public enum GaugeType
+{
+    DF3
+}

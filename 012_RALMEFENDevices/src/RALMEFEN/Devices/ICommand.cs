@@ -1,0 +1,8 @@
+namespace RALMEFEN.Devices;
+
+public interface ICommand
+{
+    object Command { get; set; }
+
+    object Data { get; set; }
+}

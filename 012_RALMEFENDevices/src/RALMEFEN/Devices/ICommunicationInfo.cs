@@ -1,0 +1,8 @@
+using RALMEFEN.Communication;
+
+namespace RALMEFEN.Devices;
+
+public interface ICommunicationInfo
+{
+    ICommunication Communication { get; }
+}

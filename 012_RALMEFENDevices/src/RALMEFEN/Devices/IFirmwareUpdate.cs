@@ -1,0 +1,13 @@
+using System;
+using RALMEFEN.Devices.Factory;
+
+namespace RALMEFEN.Devices;
+
+public interface IFirmwareUpdate
+{
+    event EventHandler<ProgressEventArgs> FirmwareUpdating;
+
+    FirmwareUpdateResult UpdateFirmware(string firmwareFile, bool eraseAll = false);
+
+    void SetBootMode();
+}

@@ -1,0 +1,6 @@
+namespace RALMEFEN.Devices;
+
+public interface IMeasuringEvents
+{
+    void OnReadingReceived(params IReadingPacket[] readings);
+}

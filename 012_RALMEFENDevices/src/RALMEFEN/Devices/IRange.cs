@@ -1,0 +1,8 @@
+namespace RALMEFEN.Devices;
+
+public interface IRange<T>
+{
+    T Minimum { get; }
+
+    T Maximum { get; }
+}

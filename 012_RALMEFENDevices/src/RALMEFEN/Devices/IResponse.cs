@@ -1,0 +1,8 @@
+namespace RALMEFEN.Devices;
+
+public interface IResponse
+{
+    object Data { get; }
+
+    ICommand Command { get; }
+}
