@@ -36,7 +36,7 @@ namespace RALMEFEN.Devices.XP3i
 
         private bool CreateDirectory(string serialNumber, out string directoryPath)
         {
-            directoryPath = XP3iLogFolderPath + "\\" + serialNumber;
+            directoryPath = Path.Combine(XP3iLogFolderPath, serialNumber);
             try
             {
                 Logger.Info("Creating directory " + directoryPath);
@@ -318,7 +318,7 @@ namespace RALMEFEN.Devices.XP3i
 
                 if (log.Any() && StringExtensions.IsNullOrEmpty(errorMessage))
                 {
-                    var root = XP3iLogFolderPath + "\\" + serialNumber;
+                    var root = Path.Combine(XP3iLogFolderPath, serialNumber);
                     bool success = CreateDirectory(serialNumber, out var path);
                     CreateFilesInDirectory(log, path);
                     if (success)
@@ -397,7 +397,7 @@ namespace RALMEFEN.Devices.XP3i
             bool isDeleted = false;
             try
             {
-                var pathToRun = XP3iLogFolderPath + "\\" + serialNumber;
+                var pathToRun = Path.Combine(XP3iLogFolderPath, serialNumber);
                 var path = Path.Combine(pathToRun, fileName);
                 if (!IsInsideFolder(pathToRun, path))
                 {
@@ -469,7 +469,7 @@ namespace RALMEFEN.Devices.XP3i
                 communication.WriteLine("!DCL");
                 Logger.Info($"Deleting all log files for SN:{serialNumber}. " +
                             "Command:!DCL");
-                var folderPath = XP3iLogFolderPath + "\\" + serialNumber;
+                var folderPath = Path.Combine(XP3iLogFolderPath, serialNumber);
                 if (Directory.Exists(folderPath))
                 {
                     var dir = new DirectoryInfo(folderPath);

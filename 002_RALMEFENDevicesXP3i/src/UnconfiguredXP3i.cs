@@ -104,7 +104,7 @@ public class UnconfiguredXP3i : IDevice, IDisposable, IFirmwareUpdate
     {
         var xp3i = new UpdateDeviceWithDfu(XP3i.Vid, XP3i.BootPid, firmwareFile);
         // Progress is re-raised with this device as sender and a maximum of 100.
-        xp3i.OnProgress += (_, args) => FirmwareUpdating?.Invoke(this, new ProgressEventArgs(args.Percentage, args.Message, args.IsFailed, 100f));
+        xp3i.OnProgress += (_, args) => FirmwareUpdating?.Invoke(this, new ProgressEventArgs(args.Percentage, args.Message, !args.IsFailed, 100f));
 
         var validate = xp3i.Validate();
 

@@ -1,5 +1,5 @@
 using Cyrivik.DfuUtility;
-using Cyrivik.DfuUtility.DeviceIdentifiers;
+using static Cyrivik.DfuUtility.DeviceIdentifiers;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -18,7 +18,6 @@ using static RALMEFEN.Devices.XP2i.XP2iConfiguration;
 using static RALMEFEN.Devices.XP3i.Commands.CommandHandler;
 using System.Threading;
 using Newtonsoft.Json;
-using RALMEFEN.Utilities;
 
 namespace RALMEFEN.Devices.XP3i
 {
@@ -46,6 +45,8 @@ namespace RALMEFEN.Devices.XP3i
         private readonly CommandHandler _commandHandler;
         private readonly DataLogger _dataLoggerHandler;
         private const string NewLine = "\r\n";
+        public const VID Vid = VID.Cyrivik;
+        public const PID BootPid = PID.TestInstrument;
 
         private readonly CommonDeviceCommunication _deviceCommunication;
         public XP3i(ICommunication communication) : base(communication)
@@ -978,13 +979,13 @@ namespace RALMEFEN.Devices.XP3i
         public event EventHandler<ProgressEventArgs> FirmwareUpdating;
 
         private void OnFirmwareUpdateProgress(object sender, FirmwareUpdateProgressEventArgs e) =>
-            FirmwareUpdating?.Invoke(sender, new ProgressEventArgs(e.Percentage, e.Message, e.IsFailed));
+            FirmwareUpdating?.Invoke(sender, new ProgressEventArgs(e.Percentage, e.Message, !e.IsFailed));
 
         public new FirmwareUpdateResult UpdateFirmware(string firmwareFile, bool eraseAll = false)
         {
             var updateDevice = new UpdateDeviceWithDfu(VID.Cyrivik, PID.TestInstrument, firmwareFile);
             updateDevice.OnProgress += (sender, e) =>
-                FirmwareUpdating?.Invoke(this, new ProgressEventArgs(e.Percentage, e.Message, e.IsFailed));
+                FirmwareUpdating?.Invoke(this, new ProgressEventArgs(e.Percentage, e.Message, !e.IsFailed));
             var (isValid, error) = updateDevice.Validate();
             if (isValid)
             {

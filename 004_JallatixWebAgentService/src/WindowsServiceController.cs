@@ -54,8 +54,9 @@ public class WindowsServiceController
             // it into separate arguments.
             p.Arguments = $"Start \"{ServiceName}\"";
             // The runas verb needs UseShellExecute and shows an elevation prompt; declining it
-            // throws and lands in the catch below.
-            p.Verb = "runas";
+            // throws and lands in the catch below. Off Windows .NET takes no verb but "open".
+            if (OperatingSystem.IsWindows())
+                p.Verb = "runas";
             // Waits for sc.exe so the status check that follows sees the result of the start
             // request.
             Process.Start(p)?.WaitForExit();

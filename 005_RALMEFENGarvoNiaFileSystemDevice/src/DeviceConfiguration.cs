@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Configuration;
 using System.Xml.Linq;
-using MoreLinq.Extensions;
 using NLog;
 using RALMEFEN.Devices;
 

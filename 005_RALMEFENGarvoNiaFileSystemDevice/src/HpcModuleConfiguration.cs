@@ -8,13 +8,13 @@ namespace RALMEFEN.GarvoNia.FileSystemDevices
     public class HpcModuleConfiguration : DeviceConfiguration
     {
         #region Static Configuration Parameters
-        [Configure(isReadonly: true)]
+        [Configure(isGettable: true)]
         public string Type { get; internal set; }
-        [Configure(isReadonly: true)]
+        [Configure(isGettable: true)]
         public int UnitPrecision { get; internal set; }
-        [Configure(isReadonly: true)]
+        [Configure(isGettable: true)]
         public int OverPressureCount { get; internal set; }
-        [Configure(EXmlConfiguration.ActiveConfiguration,isReadonly: true, allowNull: true)]
+        [Configure(EXmlConfiguration.ActiveConfiguration,isGettable: true)]
         public string AvailableUnits { get; set; }
         #endregion
         [Configure(EXmlConfiguration.UserCalibration, true, true, false, "Offset")]

@@ -8,7 +8,6 @@ using NLog;
 using RALMEFEN.Communication;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using RALMEFEN.Devices.Device;
 
 namespace RALMEFEN.GarvoNia.FileSystemDevices
 {

@@ -1,5 +1,7 @@
 using StandardUnits;
 using RALMEFEN.Jallatix.Devices.Helpers;
+using RALMEFEN.Jallatix.Devices.Interfaces;
+using RALMEFEN.Jallatix.Devices.Enums;
 using RALMEFEN.Devices;
 using TypedUnits;
 

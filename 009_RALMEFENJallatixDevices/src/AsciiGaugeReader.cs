@@ -201,7 +201,7 @@ namespace RALMEFEN.Jallatix.Devices
             Logger.Debug("Initiating data collection in burst/DC mode");
             var mDevice = GetActiveMeasuringDevice();
             // Temperature is optional; without it, only force or torque and time are reported.
-            var tcmDevice = DataSourceMeasuringDeviceMap.ContainsKey(EQuantity.Temperature) ? DataSourceMeasuringDeviceMap[EQuantity.Temperature] : null;
+            var tcmDevice = DataSourceMeasuringDeviceMap.ContainsKey((int)EQuantity.Temperature) ? DataSourceMeasuringDeviceMap[(int)EQuantity.Temperature] : null;
             Logger.Debug($"Active devices found: {mDevice?.QuantityType} AND {tcmDevice?.QuantityType}");
             var readingsData = new StringBuilder();
 

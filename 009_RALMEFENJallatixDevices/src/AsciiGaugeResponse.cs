@@ -12,7 +12,7 @@ namespace RALMEFEN.Jallatix.Devices
 	/// Parses one text reading from a gauge into the reading for its data source. Unit, base unit,
 	/// pattern and last good reading are static, so every instance shares them.
 	/// </summary>
-	public class AsciiGaugeResponse : Test.Common.StagedReadingPacket, IComparable<AsciiGaugeResponse>
+	public class AsciiGaugeResponse : StagedReadingPacket, IComparable<AsciiGaugeResponse>
 	{
 		/// <summary>
 		/// Reused when a reading fails to parse, so a bad line repeats the previous value instead

@@ -1,8 +1,6 @@
 using RALMEFEN.Jallatix.Devices.DF2;
 using RALMEFEN.Communication;
-using RALMEFEN.Communication.Factory;
 using RALMEFEN.Devices;
-using RALMEFEN.Devices.Enums;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;

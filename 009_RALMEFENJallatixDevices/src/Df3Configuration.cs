@@ -37,28 +37,28 @@ namespace RALMEFEN.Jallatix.Devices
         public string Language
         {
             get => GetProperty<string>();
-            set => SetProperty(value);
+            set => SetProperty(null, value);
         }
                 
         [ExportableProperty(CanConfigure = false, Command = EDf3Command.DECIMAL_SEPARATOR)]
         public bool EnablePointSeparator
         {
             get => GetProperty<bool>();
-            set => SetProperty(value ? 1 : 0);
+            set => SetProperty(null, value ? 1 : 0);
         }
 
         [ExportableProperty(CanConfigure = false, Command = EDf3Command.CAPACITY, IsConstant = true)]
         public float Capacity
         {
             get => GetProperty<float>();
-            set => SetProperty(value);
+            set => SetProperty(null, value);
         }
 
         [ExportableProperty(CanConfigure = false, Command = EDf3Command.DISPLAYMODE)]
         public EDisplayMode DisplayMode
         {
             get => (EDisplayMode)GetProperty<byte>();
-            set => SetProperty(value);
+            set => SetProperty(null, value);
         }
 
         [ExportableProperty(CanConfigure = false, Command = EDf3Command.FEATUREENABLE)]
@@ -74,7 +74,7 @@ namespace RALMEFEN.Jallatix.Devices
         public int DisplayBrightness
         {
             get => GetProperty<int>();
-            set => SetProperty(value);
+            set => SetProperty(null, value);
         }
 
         [ExportableProperty(IsExportable = false, CanConfigure = false, Command = EDf3Command.AUTOSHUTDOWN)]
@@ -139,14 +139,14 @@ namespace RALMEFEN.Jallatix.Devices
         public EDf3Zero ZeroButton
         {
             get => (EDf3Zero)GetProperty<byte>();
-            set => SetProperty(value);
+            set => SetProperty(null, value);
         }
 
         [ExportableProperty(CanConfigure = false, Command = EDf3Command.ZERO_ON_BOOT)]
         public EDf3Zero ZeroOnBoot
         {
             get => (EDf3Zero)GetProperty<byte>();
-            set => SetProperty(value);
+            set => SetProperty(null, value);
         }
 
         private object OperatingModeToCommandMode(EMode mode)
@@ -236,7 +236,7 @@ namespace RALMEFEN.Jallatix.Devices
                     readings = CommaSeparatedStringToNumeric<float>(result).ToArray();
 
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     Logger.Debug(ex, $"Error occured while collecting the {evaluationMode} result: {result}");
                     result = string.Empty;
@@ -422,20 +422,20 @@ namespace RALMEFEN.Jallatix.Devices
             switch (unitType)
             {
                 case EQuantity.Load:
-                    data.Append(2);
+                    data.Append((byte)2);
                     // The goto statements fall through to the shared case, which appends the value
                     // and sends the frame. A category byte is therefore always followed by exactly
                     // one value.
                     goto case EQuantity.Strain;
                 case EQuantity.Time:
-                    data.Append(0);
+                    data.Append((byte)0);
                     goto case EQuantity.Strain;
                 case EQuantity.Force:
-                    data.Append(1);
+                    data.Append((byte)1);
                     goto case EQuantity.Strain;
                 case EQuantity.Length:
                 case EQuantity.Strain:
-                    data.Append(unitType == EQuantity.Time ? Convert.ToInt32(amount.ConvertedTo("ms").Value) : Convert.ToSingle(amount.Value));
+                    data.Append(unitType == EQuantity.Time ? BitConverter.GetBytes(Convert.ToInt32(amount.ConvertedTo("ms").Value)) : BitConverter.GetBytes(Convert.ToSingle(amount.Value)));
                     _propertyConverter.SetPropertyValue(EDf3Command.TEST_START_CONDITION, null, data.ToArray());
                     break;
 
@@ -497,16 +497,16 @@ namespace RALMEFEN.Jallatix.Devices
                     switch (unitType)
                     {
                         case EQuantity.Load:
-                            data.Append(3);
+                            data.Append((byte)3);
                             goto case EQuantity.Length;
                         case EQuantity.Time:
-                            data.Append(1);
+                            data.Append((byte)1);
                             goto case EQuantity.Length;
                         case EQuantity.Force:
-                            data.Append(2);
+                            data.Append((byte)2);
                             goto case EQuantity.Length;
                         case EQuantity.Length:
-                            data.Append(unitType == EQuantity.Time ? Convert.ToInt32(amount.ConvertedTo("ms").Value) : Convert.ToSingle(amount.Value));
+                            data.Append(unitType == EQuantity.Time ? BitConverter.GetBytes(Convert.ToInt32(amount.ConvertedTo("ms").Value)) : BitConverter.GetBytes(Convert.ToSingle(amount.Value)));
                             break;
                         default:
                             throw new ArgumentOutOfRangeException();
@@ -623,7 +623,7 @@ namespace RALMEFEN.Jallatix.Devices
                         archive.ExtractToDirectory(directoryName, true);
                     }
                 }
-                catch(Exception ex)
+                catch(System.Exception ex)
                 {
                     Logger.Debug(ex, "Cannot unzip the " + firmwareFile + ".");
                 }
@@ -670,10 +670,10 @@ namespace RALMEFEN.Jallatix.Devices
                 }
                 else
                 {
-                    throw new Exception("Could not locate the firmware file at " + firmwareUpdateFile);
+                    throw new System.Exception("Could not locate the firmware file at " + firmwareUpdateFile);
                 }
             }
-            catch(Exception ex)
+            catch(System.Exception ex)
             {
                 string message = "Error while updating the firmware ex: " + ex.Message;
                 Logger.Error(ex,message);
@@ -714,7 +714,7 @@ namespace RALMEFEN.Jallatix.Devices
                             {
                                 device.DeviceOperations.ResetTestConfiguration(testConfigIndex);
                             }
-                            catch (Exception ex)
+                            catch (System.Exception ex)
                             {
                                 Logger.Error(ex, $"Error occured while resetting the test configuration {testConfigIndex}");
                             }
@@ -723,7 +723,7 @@ namespace RALMEFEN.Jallatix.Devices
                         Logger.Debug("<-------- Completed restting of test configurations------->");
                     }
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     Logger.Error(ex, "Error occured while connecting the gauge and resetting the test configurations");
                 }
@@ -762,7 +762,7 @@ namespace RALMEFEN.Jallatix.Devices
                                 {
                                     device.DeviceOperations.Write($"LANG/{Path.GetFileName(file)}", File.ReadAllText(file));
                                 }
-                                catch(Exception ex)
+                                catch(System.Exception ex)
                                 {
                                     Logger.Error(ex, "Error occured while uploading " + file);
                                 }
@@ -778,7 +778,7 @@ namespace RALMEFEN.Jallatix.Devices
 
                     Logger.Debug("<-------- Completed the uploading of language files------->");
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     Logger.Error(ex, "Error occured while connecting the gauge and uploading language files");
                 }

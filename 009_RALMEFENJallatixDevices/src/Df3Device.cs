@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Runtime.Serialization;
 using StandardUnits;
-using RALMEFEN.Jallatix.Devices.CommandBuilders;
 using RALMEFEN.Jallatix.Devices.Enums;
 using RALMEFEN.Jallatix.Devices.Helpers;
 using RALMEFEN.Jallatix.Devices.Interfaces;

@@ -211,7 +211,7 @@ namespace RALMEFEN.Jallatix.Devices
             {
                 MapStageToStageExecution(Test.StartStage);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 _logger.Error(ex, "Error occured while resetting the test processor");
                 throw;
@@ -263,7 +263,7 @@ namespace RALMEFEN.Jallatix.Devices
                             tcmDevice.Speed = speed;
                         }
                     }
-                    catch (Exception ex)
+                    catch (System.Exception ex)
                     {
                         _logger.Debug(ex, "Error occurred while setting the speed before test");
                     }

@@ -191,7 +191,7 @@ namespace RALMEFEN.Jallatix.Devices
             {
                 Connect();
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 Logger.Debug(ex, $"Error occured while TryConnecting the {Name}");
             }
@@ -264,7 +264,7 @@ namespace RALMEFEN.Jallatix.Devices
             {
                 return getFunc.Invoke();
             }
-            catch(Exception ex)
+            catch(System.Exception ex)
             {
                 Logger.Debug(ex);
             }

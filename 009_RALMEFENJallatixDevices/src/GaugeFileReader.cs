@@ -47,7 +47,7 @@ namespace RALMEFEN.Jallatix.Devices
                                         break;
                                     }
                                 }
-                                catch (Exception ex)
+                                catch (System.Exception ex)
                                 {
                                     Logger.Debug(ex, "Error occured while creating IReadingPacket in BLOCK file Mode");
                                 }
@@ -136,7 +136,7 @@ namespace RALMEFEN.Jallatix.Devices
                         break;
                     }
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     Logger.Debug(ex, "Error occured while CollectSerialPortReadings");
                 }
@@ -153,7 +153,7 @@ namespace RALMEFEN.Jallatix.Devices
 
                 Logger.Info("Clear the Readings Buffer");
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 Logger.Debug(ex, "Error occured while issuing disconnect event and clearing all the buffers.");
             }

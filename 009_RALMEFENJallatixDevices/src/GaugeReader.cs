@@ -58,7 +58,7 @@ namespace RALMEFEN.Jallatix.Devices
             {
                 IntervalTemp = 0;
             }
-            catch (Exception pauseReadingEx)
+            catch (System.Exception pauseReadingEx)
             {
                 Logger.Error("Error while Pausing the timer" + pauseReadingEx.Message, pauseReadingEx);
             }
@@ -69,7 +69,7 @@ namespace RALMEFEN.Jallatix.Devices
             {
                 IntervalTemp = Interval;
             }
-            catch (Exception resumeReadingEx)
+            catch (System.Exception resumeReadingEx)
             {
 
                 Logger.Error("Error while Resuming the timer" + resumeReadingEx.Message, resumeReadingEx);
@@ -208,7 +208,7 @@ namespace RALMEFEN.Jallatix.Devices
 
                                     _readingsQueue.Add(_lastReading);
                                 }
-                                catch (Exception e)
+                                catch (System.Exception e)
                                 {
                                     // A bad reading closes the readings queue, so later burst
                                     // readings are dropped.
@@ -336,7 +336,7 @@ namespace RALMEFEN.Jallatix.Devices
                         retries = DataRetryAttempt;
                     }
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     Logger.Debug(ex, "Error occured while CollectSerialPortReadings");
                     retries++;
@@ -361,7 +361,7 @@ namespace RALMEFEN.Jallatix.Devices
                 }
                 Logger.Info("Clear the Readings Buffer");
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 Logger.Debug(ex, "Error occured while issuing disconnect event and clearing all the buffers.");
             }

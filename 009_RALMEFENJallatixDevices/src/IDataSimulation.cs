@@ -1,4 +1,3 @@
-using RALMEFEN.Common;
 using System.Collections.Generic;
 using TypedUnits;
 

@@ -1,7 +1,6 @@
 using RALMEFEN.Jallatix.Devices.Enums;
 using RALMEFEN.Jallatix.Devices.Helpers;
 using RALMEFEN.Jallatix.Devices.Interfaces;
-using RALMEFEN.Jallatix.Devices.Serialization;
 using RALMEFEN.Jallatix.Devices.Test;
 using RALMEFEN.Test.Common;
 using RALMEFEN.Communication;
@@ -235,9 +234,7 @@ namespace RALMEFEN.Jallatix.Devices
 
         private void SetPostCompletionEventsToDefault()
         {
-            _postCompletionEvents.Clear();
-
-            _postCompletionEvents.Add(() =>
+            _postCompletionEvents.Insert(0, () =>
             {
                 if (GaugeReader.IsRunning)
                 {
@@ -296,8 +293,9 @@ namespace RALMEFEN.Jallatix.Devices
             {
                 _testMeasurementCompleted = false;
 
-                // The default entry must be reset on each run; event handlers append after it, so
+                // The default entry goes first on each run; event handlers append after it, so
                 // the reader is stopped and the wait released before the test events are reported.
+                // Events the reader raised before this task started are kept.
                 SetPostCompletionEventsToDefault();
 
                 try
@@ -355,13 +353,15 @@ namespace RALMEFEN.Jallatix.Devices
                         {
                             postCompletionEvent();
                         }
-                        catch (Exception e)
+                        catch (System.Exception e)
                         {
                             Logger.Error(e, "Error occured while executing the post run events");
                         }
                     }
+
+                    _postCompletionEvents.Clear();
                 }
-                catch (Exception exception)
+                catch (System.Exception exception)
                 {
                     Logger.Error(exception, "Error occured on task - ProcessReadings");
                 }
@@ -455,7 +455,7 @@ namespace RALMEFEN.Jallatix.Devices
 
                 return true;
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 reading = null;
 
@@ -597,7 +597,7 @@ namespace RALMEFEN.Jallatix.Devices
                     result = reading != null && reading.Readings.Any();
                 }
             }
-            catch (Exception e)
+            catch (System.Exception e)
             {
                 Logger.Debug(e, "Error occured while checking the measurement module status");
             }
@@ -657,7 +657,7 @@ namespace RALMEFEN.Jallatix.Devices
                     {
                         data = communicationInfo.Communication.Read(1024);
                     }
-                    catch (Exception e)
+                    catch (System.Exception e)
                     {
                         Logger.Trace(e, "Error occured while reading the data from readBuffer for flushing/ignoring it");
 

@@ -149,7 +149,7 @@ internal class Operations : IOperations, IDataSourceCalibration, ICalibration
                         }
                     } while (!block.IsCompleted);
                 }
-                catch (Exception e)
+                catch (System.Exception e)
                 {
                     // A read failure is only logged at Debug level, so the caller gets back
                     // whatever text had arrived before the failure, possibly empty.
@@ -184,7 +184,7 @@ internal class Operations : IOperations, IDataSourceCalibration, ICalibration
             System.Threading.Thread.Sleep(250);
             _commandBuilder.Execute(_commandBuilder.Build(EDf3Command.IMPORT_FILE_TO_DEVICE, EAccess.Set, null, 3));
         }
-        catch (Exception e)
+        catch (System.Exception e)
         {
             Logger.Debug(e, "Error while writing data to device file - " + file);
             success = false;
@@ -201,7 +201,7 @@ internal class Operations : IOperations, IDataSourceCalibration, ICalibration
             // This sends the RECOVER command with option 2.
             _commandBuilder.Execute(_commandBuilder.Build(EDf3Command.RECOVER, EAccess.Set, new object[] { Convert.ToByte(2) }, Convert.ToByte(_measuringDevice.Id)));
         }
-        catch (Exception e)
+        catch (System.Exception e)
         {
             Logger.Debug(e, "Error while formatting the memory");
             success = false;

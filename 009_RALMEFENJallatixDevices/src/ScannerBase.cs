@@ -91,7 +91,7 @@ public abstract class ScannerBase : IScanner
                     SetName(device, GetName(model, sNo, connection.Connection.Connection));
                 }
             }
-            catch (Exception e)
+            catch (System.Exception e)
             {
                 Logger.Debug(e, "Error occured while retrieving TCM capacity");
             }

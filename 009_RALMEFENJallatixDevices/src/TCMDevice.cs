@@ -6,7 +6,6 @@ using RALMEFEN.Jallatix.Devices.Enums;
 using RALMEFEN.Jallatix.Devices.Exception;
 using RALMEFEN.Jallatix.Devices.Helpers;
 using RALMEFEN.Jallatix.Devices.Interfaces;
-using RALMEFEN.Jallatix.Devices.PacketHandler;
 using RALMEFEN.Communication;
 using RALMEFEN.DeviceAgent.Common;
 using RALMEFEN.Devices;
@@ -18,7 +17,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading;
 using TypedUnits;
-using UnitDescriptors;
 using ICommunication = RALMEFEN.Communication.ICommunication;
 
 namespace RALMEFEN.Jallatix.Devices

@@ -304,7 +304,7 @@ namespace RALMEFEN.Jallatix.Devices
                     Logger.Error($"Cannot change the {command} due to current state : {state}");
                 }
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 Logger.Debug(ex, $"Error while changing {command} : {data}");
             }
@@ -349,7 +349,7 @@ namespace RALMEFEN.Jallatix.Devices
                 // settings were not applied.
                 SetPropertyValue(command, setting.ToString());
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 Logger.Debug(ex, $"Error occured while setting - {command}");
             }
@@ -379,7 +379,7 @@ namespace RALMEFEN.Jallatix.Devices
                     }
                 }
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 Logger.Debug(ex, $"Error occured while getting COM settings - {command}");
             }
@@ -545,7 +545,7 @@ namespace RALMEFEN.Jallatix.Devices
                 Logger.Info("Firmware update is " + (result.Success ? "successful" : "failed - " + result.Error));
                 return result;
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 var error = $"Error while updating the firmware ex: {ex.Message}";
                 Logger.Error(ex, error);

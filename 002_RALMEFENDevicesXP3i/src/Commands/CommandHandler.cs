@@ -60,8 +60,8 @@ namespace RALMEFEN.Devices.XP3i.Commands
             {
                 // The serial number can arrive over several lines. Each line is trimmed, then the
                 // lines are joined with no separator, so "12\r\n345" becomes "12345".
-                string serialNumberRaw = _commonDeviceCommunication.SendCommandWithSimpleMultiLineResponse("?SN#", timeout: 2)
-                    .Map(x => x.Trim()).Join(string.Empty);
+                string serialNumberRaw = _commonDeviceCommunication.SendCommandWithSimpleMultiLineResponse("?SN#", numberOfLines: 2)
+                    .ConvertAll(x => x.Trim()).Join(string.Empty);
                 Logger.Info("Command:?SN#.Response:" + serialNumberRaw);
                 return serialNumberRaw;
 

@@ -5,9 +5,9 @@ using ServiceStack;
 namespace Jallatix.WebAgent.Objects.Request
 {
     /// <summary>
-    /// Asks for a device's status; the reply type is StatusResponse.
+    /// Asks for a device's status.
     /// </summary>
-    public class DeviceStatus : IReturn<StatusResponse>
+    public class DeviceStatus : IReturn<DevicesStatusResponse>
     {
         public DeviceInfo? Device { get; set; }
     }

@@ -197,7 +197,7 @@ namespace RALMEFEN.Jallatix.Devices.DF2
 
                         // Write-only commands return null; read commands allow up to three line
                         // reads, retrying only on timeout.
-                        if (command.Access == EAccess.Read)
+                        if (command.Access == EAccess.Get)
                         {
                             do
                             {

@@ -8,6 +8,7 @@ using RALMEFEN.Jallatix.Devices.Enums;
 using RALMEFEN.Jallatix.Devices.Exception;
 using RALMEFEN.Devices;
 using RALMEFEN.Test.Common;
+using RALMEFEN.Test.Creation;
 using TypedUnits;
 using StandardUnits;
 
@@ -224,7 +225,7 @@ namespace RALMEFEN.Jallatix.Devices.DF2
 
             if (PrimaryMeasuringDevice.Connected)
             {
-                if (CollectionMode == EReadingCollectionMode.Timed)
+                if (CollectionMode == ECollectionMode.Periodic)
                 {
                     // Every fifth tick the unit is re-read so a unit changed on the gauge is
                     // picked up during live reading.
@@ -269,7 +270,7 @@ namespace RALMEFEN.Jallatix.Devices.DF2
         {
             if (_df2Device.Connected)
             {
-                if (CollectionMode == EReadingCollectionMode.Timed)
+                if (CollectionMode == ECollectionMode.Periodic)
                 {
                     StartPeriodic(interval);
                 }
@@ -299,7 +300,7 @@ namespace RALMEFEN.Jallatix.Devices.DF2
         {
             if (_df2Device.Connected)
             {
-                if (CollectionMode == EReadingCollectionMode.Timed)
+                if (CollectionMode == ECollectionMode.Periodic)
                 {
                     StopPeriodic();
                 }

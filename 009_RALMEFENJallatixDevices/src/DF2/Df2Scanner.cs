@@ -112,7 +112,7 @@ namespace RALMEFEN.Jallatix.Devices.DF2
                      // as non-USB and scanning goes on.
                      df2Ports = GetPortNames( VID, "6001" );
                  }
-                 catch ( Exception e )
+                 catch ( System.Exception e )
                  {
                      Logger.Debug( e, $"Error occured while scanning the gauge with VID and PID" );
                  }
@@ -173,7 +173,7 @@ namespace RALMEFEN.Jallatix.Devices.DF2
                          catch ( System.ServiceModel.CommunicationException )
                          {
                          }
-                         catch ( Exception )
+                         catch ( System.Exception )
                          {
                          }
                          finally

@@ -1,8 +1,4 @@
-using RALMEFEN.Jallatix.Devices.Common.Extensions;
-using RALMEFEN.Common.Files;
 using RALMEFEN.Devices;
-using RALMEFEN.Devices.Mapping;
-using RALMEFEN.Devices.ReportFormat;
 
 namespace RALMEFEN.Jallatix.Devices.DF2
 {
@@ -14,6 +10,13 @@ namespace RALMEFEN.Jallatix.Devices.DF2
         public Df2Test()
         {
             TestProcessor = new DfTestProcessor( this );
+        }
+
+        public override object Clone()
+        {
+            var test = new Df2Test();
+            test.CopyFrom(this);
+            return test;
         }
     }
 }

@@ -11,5 +11,7 @@ public enum EBreakDetection
     Sharp_Break_Tension = 1,
     Sharp_Break_Compression = 2,
     Percent_Break_Tension = 3,
-    Percent_Break_Compression = 4
+    Percent_Break_Compression = 4,
+    ForceLevel_Tension = 5,
+    ForceLevel_Compress = 6
 }

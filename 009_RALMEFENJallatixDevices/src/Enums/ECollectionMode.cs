@@ -10,6 +10,8 @@ public enum ECollectionMode
     /// </summary>
     Periodic = 0,
 
+    Timer = Periodic,
+
     /// <summary>
     /// Burst collection mode. Indicates that client sends burst data when burst ends.
     /// </summary>

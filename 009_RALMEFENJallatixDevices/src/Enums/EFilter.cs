@@ -6,5 +6,6 @@ namespace RALMEFEN.Jallatix.Devices.Enums;
 public enum EFilter
 {
 	Reading,
-	Peak
+	Peak,
+	Filter
 }

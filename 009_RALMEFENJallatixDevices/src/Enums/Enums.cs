@@ -29,7 +29,9 @@ namespace RALMEFEN.Jallatix.Devices.Enums
         Invalid,
         Overload,
         NoData,
-        Unknown
+        Unknown,
+        DeviceError,
+        NAK
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ public static class AmountExtension
 		    {
 			    amount = new Amount(amountString);
 		    }
-		    catch (Exception e)
+		    catch (System.Exception e)
 		    {
 		    }
 

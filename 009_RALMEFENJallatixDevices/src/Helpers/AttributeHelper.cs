@@ -5,7 +5,7 @@ using RALMEFEN.Jallatix.Devices.Attribute;
 
 namespace RALMEFEN.Jallatix.Devices.Helpers;
 
-public class AttributeHelper
+public static class AttributeHelper
 {
     /// <summary>
     /// Finds a public instance property by name, ignoring case, and returns a value chosen from its
@@ -48,7 +48,7 @@ public class AttributeHelper
     /// Works on enum values: ToString gives the member name, which GetMember resolves. A combined
     /// flags value or an undefined number has no member, and indexing the empty result throws.
     /// </summary>
-    public static TY GetAttributeOfType<TX, TY>(TX instance)
+    public static TY GetAttributeOfType<TX, TY>(this TX instance)
         where TY : System.Attribute
     {
         object[] attributes = instance.GetType()

@@ -203,9 +203,9 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
                     newblock[i] = _data[start + i];
                 }
             }
-            catch (Exception)
+            catch (System.Exception)
             {
-                throw new Exception("GetSubString called with invalid parameters");
+                throw new System.Exception("GetSubString called with invalid parameters");
             }
             return new ByteBlock(newblock);
         }
@@ -231,9 +231,9 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
                     }
                 }
             }
-            catch (Exception)
+            catch (System.Exception)
             {
-                throw new Exception("GetSubString called with invalid parameters");
+                throw new System.Exception("GetSubString called with invalid parameters");
             }
             return new ByteBlock(newblock);
         }
@@ -332,7 +332,7 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
 
                 return result.TrimEnd();
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 return null;
             }

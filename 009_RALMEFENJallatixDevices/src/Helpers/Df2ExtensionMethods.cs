@@ -28,10 +28,10 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
             {
                 communication.WriteAsync(command.Data as byte[]);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 _logger.Debug(ex.Message);
-                throw new Exception(ex.Message);
+                throw new System.Exception(ex.Message);
             }
         }
 
@@ -76,7 +76,7 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
                 {
                     return communication.Read(_numberOfBytes);
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     _logger.Debug(ex.Message);
                 }

@@ -7,6 +7,7 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
     {
         Binary,
         Ascii,
-        Mixed
+        Mixed,
+        Hex
     }
 }

@@ -134,7 +134,7 @@ public class PropertyConverter<TClass, TCommand> : IPropertyConverter where TCom
         SetPropertyValue(command: command, optionalParam: optionalParam, data: data);
     }
 
-    public virtual TResult GetPropertyValue<TResult>(TCommand command, object optionalParam, params object[] data)
+    public virtual TResult GetPropertyValue<TResult>(TCommand command, object optionalParam = null, params object[] data)
     {
         var response = _commandBuilder.Execute(_commandBuilder.Build(command, EAccess.Get, data, optionalParam));
         // An empty or null response gives default(TResult); any other data goes through ChangeType

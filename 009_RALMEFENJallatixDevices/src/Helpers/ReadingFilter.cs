@@ -1,6 +1,5 @@
 using NLog;
 using RALMEFEN.Jallatix.Devices.Interfaces;
-using RALMEFEN.Jallatix.Devices.Utilities;
 using RALMEFEN.Devices;
 using StandardUnits;
 using System;

@@ -12,6 +12,6 @@ namespace RALMEFEN.Jallatix.Devices.Interfaces
         /// Builds a command from an enum member and access kind; data fills the payload fields in
         /// order.
         /// </summary>
-        ICommand Build(object command, EAccess access, object[] data, object optionalParam);
+        ICommand Build(object command, EAccess access, object[] data = null, object optionalParam = null);
     }
 }

@@ -5,8 +5,6 @@ using RALMEFEN.Jallatix.Devices.Enums;
 using RALMEFEN.Jallatix.Devices.Helpers;
 using RALMEFEN.Devices;
 using TypedUnits;
-using RALMEFEN.Jallatix.Devices.Exceptions;
-using RALMEFEN.Jallatix.Devices.ASCII;
 
 namespace RALMEFEN.Jallatix.Devices.Simulation;
 
@@ -71,7 +69,7 @@ internal class SimulatedMeasurement : MeasurementBase
 			    StartPeriodic(interval);
 		    }
 	    }
-	    catch (Exception e)
+	    catch (System.Exception e)
 	    {
 		    Logger.Error(e, $"Error occured while running initiating the DataCollection in {CollectionMode} mode");
 		    // Rethrown so the caller still sees the failure after it is logged.
@@ -170,7 +168,7 @@ internal class SimulationAsciiReader : AsciiGaugeReader
 		    DataSimulation?.Prepare();
 		    _canRun = true;
 	    }
-	    catch (Exception e)
+	    catch (System.Exception e)
 	    {
 		    Logger.Error(e, "Error occured while starting the simulation");
 		    _canRun = false;

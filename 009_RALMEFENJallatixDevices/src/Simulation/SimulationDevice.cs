@@ -6,7 +6,6 @@ using RALMEFEN.Jallatix.Devices.Interfaces;
 using RALMEFEN.Jallatix.Devices.Helpers;
 using RALMEFEN.Test.Common;
 using TypedUnits;
-using RALMEFEN.Jallatix.Devices.ASCII;
 
 namespace RALMEFEN.Jallatix.Devices.Simulation;
 

@@ -1,6 +1,5 @@
 using RALMEFEN.Jallatix.Devices.Enums;
 using TypedUnits;
-using RALMEFEN.Jallatix.Devices.Extensions;
 
 namespace RALMEFEN.Jallatix.Devices.Test
 {

@@ -1,5 +1,5 @@
 // Stand-in for the Device.Net package (Hid.Net, not served here). This machine has no USB devices:
-// a search finds only the devices registered with RegisterDevice (the device stand-ins), else none.
+// a search finds only the devices registered with RegisterDevice and the stand-in devices of other processes (RemoteDevice).
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -34,7 +34,7 @@ public class DeviceManager
     {
         List<IDevice> found;
         lock (_devices)
-            found = _devices.Where(d => deviceDefinitions.Any(f => Matches(f, d.ConnectedDeviceDefinition))).ToList();
+            found = _devices.Concat(RemoteDevice.Find()).Where(d => deviceDefinitions.Any(f => Matches(f, d.ConnectedDeviceDefinition))).ToList();
         Logger?.Log($"Found {found.Count} device(s)");
         return Task.FromResult(found);
     }

@@ -1,5 +1,4 @@
 using ServiceStack;
-using ServiceStack.DataAnnotations;
 using ElreFen.ServiceModel.Data;
 using System.Collections.Generic;
 

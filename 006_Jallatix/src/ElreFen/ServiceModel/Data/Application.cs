@@ -1,5 +1,4 @@
 using ServiceStack;
-using ServiceStack.DataAnnotations;
 
 namespace ElreFen.ServiceModel.Data
 {

@@ -71,7 +71,7 @@ namespace Jallatix.WebAgent.Core
         {
             // The auth manager is set before the network watcher is hooked up, because the
             // availability handler reads it.
-            TargetEnvironment = EnvironmentType.Production;
+            TargetEnvironment = EnvironmentType.Release;
             IAuthentication._currentAuthManager = new OAuthAuthentication();
             _networkWatcher   = new NetworkWatcher();
             _networkWatcher.AvailabilityChanged += NetworkAvailabilityChanged;
@@ -99,8 +99,8 @@ namespace Jallatix.WebAgent.Core
                 }
                 else
                 {
-                    // Already signed in, so only the web sync links are reconnected, and quietly.
-                    DeviceManagers.ForEach(p => p.WebSync?.Connect(silently: true));
+                    // Already signed in, so only the web sync links are reconnected, with the throttled retry.
+                    DeviceManagers.ForEach(p => p.WebSync?.Connect(retry: true));
                 }
             }
         }

@@ -5,7 +5,6 @@ using Mindscape.Raygun4Net.AspNetCore;
 using Funq;
 using NLog;
 using ServiceStack;
-using ServiceStack.Host;
 using System;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
@@ -47,7 +46,7 @@ namespace Jallatix.WebAgent.Core {
 
             public ServiceAppHost() : base("RALMEFEN Device Agent ServiceHost", typeof(DeviceParamsService).Assembly) 
             {
-                Licensing.RegisterLicense(ConfigurationManager.AppSettings["servicestack:license"]);
+                Licensing.RegisterLicense(System.Configuration.ConfigurationManager.AppSettings["servicestack:license"]);
             }
 
             public override void Configure(Container container) {

@@ -1,6 +1,4 @@
-using Jallatix.WebAgent.Common.Exceptions;
 using Jallatix.WebAgent.Core.Authentication;
-using Jallatix.WebAgent.Core.Extensions;
 using Jallatix.WebAgent.Core.SignalR;
 using GarvoNia.Versioning;
 using Mindscape.Raygun4Net;
@@ -188,7 +186,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
         /// each cached device, matching by name or by trimmed serial number plus model. Returns
         /// null when nothing matches or the cache is empty.
         /// </summary>
-        protected async Task<IDevice> GetDevice(DeviceInfo deviceInfo, bool requireDeviceProperties)
+        protected async Task<IDevice> GetDevice(DeviceInfo deviceInfo, bool requireDeviceProperties = false)
         {
             IDevice foundDevice = null;
             await Task.Run(() =>

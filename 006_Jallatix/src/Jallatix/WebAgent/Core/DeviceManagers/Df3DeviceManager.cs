@@ -1,4 +1,3 @@
-using GarvoNia.Versioning.Devices;
 using Mindscape.Raygun4Net.AspNetCore;
 using Newtonsoft.Json;
 using RALMEFEN.Jallatix.Devices;
@@ -7,8 +6,6 @@ using RALMEFEN.Jallatix.Devices.Interfaces;
 using RALMEFEN.Jallatix.Devices.TestConfigModels;
 using RALMEFEN.DeviceAgent.Common;
 using RALMEFEN.Devices;
-using RALMEFEN.Devices.FileSystemDevices;
-using RALMEFEN.Devices.SerialCommunication;
 using RALMEFEN.Test.Common;
 using System;
 using System.Collections.Generic;
@@ -337,7 +334,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
                 {
                     device?.Connect();
                     var dm = InitDf3Test(testConfig, device, deviceInfo?.Model);
-                    dm.CollectionMode = ECollectionMode.TimeBasedOneReadingBasedOnDataRateIncludeTime7;
+                    dm.CollectionMode = ECollectionMode.Periodic;
                     dm.Configure(device);
                     dm?.Start();
 
@@ -380,7 +377,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
                 device.Connect();
                 df3Device.DeviceOperations.DeviceAccess.EnableSecurity(true, EDf3User.Admin.ToString(), password);
                 df3Device.ReadConfiguration().Save();
-                df3Device.DeviceOperations.Recover(ERecover.FactoryDefaults);
+                df3Device.DeviceOperations.Recover(ERecover.Device);
                 Logger.Info("Gauge `" + deviceInfo.SerialNo + "` recover is completed...");
                 device.Disconnect();
                 return true;
@@ -407,7 +404,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
         private static Df3Test InitDf3Test(TestConfigsPartition testConfig, IDevice device, string model)
         {
             var df3Test = new Df3Test(
-                DataSourceDescriptor.PrimaryLoad);
+                new[] { DataSourceDescriptor.PrimaryLoad });
 
             df3Test.ExecutionDataSources = new[]
                 {
@@ -439,8 +436,8 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
                 deviceSettings.AutoDim = Tuple.Create((bool)generalSetting["AutoDimOn"],
                     (int)generalSetting["AutoDimTime"]);
                 deviceSettings.DisplayMode = ((bool)generalSetting["DispNorm"])
-                    ? EDisplayMode.StandardDisplay
-                    : EDisplayMode.DualDisplay;
+                    ? EDisplayMode.Normal
+                    : EDisplayMode.Inverted;
                 deviceSettings.DisplayBrightness = (int)generalSetting["Brightness"];
                 deviceSettings.EnableBuzzer = (bool)generalSetting["BuzzerOn"];
                 deviceSettings.EnablePointSeparator = (bool)generalSetting["SepIsPnt"];

@@ -1,15 +1,12 @@
 using RALMEFEN.GarvoNia.FileSystemDevices;
 using RALMEFEN.DeviceAgent.Common;
 using RALMEFEN.Devices;
-using RALMEFEN.Devices.Utilities;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Text;
-using RALMEFEN.Jallatix.Devices.Factory.Extensions;
 using RALMEFEN.Jallatix.Devices;
 using System;
-using LiteDbDataLogger.DataAccess.Abstract.Dto.Request;
 using RALMEFEN.Jallatix.Devices.DeviceAgent;
 using Jallatix.WebAgent.Core.SignalR;
 using Jallatix.WebAgent.Core.Authentication;
@@ -21,18 +18,14 @@ using Microsoft.Extensions.Logging;
 using Jallatix.WebAgent.Objects.Response;
 using Jallatix.WebAgent.Objects.Request;
 using System.Threading;
-using RALMEFEN.Jallatix.Devices.UpdateManager.Objects;
 using RALMEFEN.Jallatix.Devices.Test;
-using RALMEFEN.Jallatix.Devices.Factory;
 using RALMEFEN.Jallatix.Devices.TestConfigModels;
-using RALMEFEN.Jallatix.Devices.FirmwareDetails;
 using RALMEFEN.Devices.Factory;
 using RALMEFEN.Jallatix.Devices.Interfaces;
 using RALMEFEN.Test.Common;
 using StandardUnits;
 using TypedUnits;
 using RALMEFEN.Test.Creation;
-using RALMEFEN.Jallatix.Devices.PreTestCheckListManagers;
 using static Jallatix.WebAgent.Core.DeviceManagers.TCMDeviceManager;
 
 namespace Jallatix.WebAgent.Core.DeviceManagers
@@ -64,7 +57,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
         {
             List<DataSourceDescriptor> dataSources = new List<DataSourceDescriptor>();
             var deviceDataSources = device?.AttachedDataSources;
-            if (testConfig.TestType == TestTypes.Torque)
+            if (testConfig.TestType == TestTypes.TORQUE)
             {
                 dataSources.Add(new DataSourceDescriptor(EDataSource.Primary, StandardUnits.EQuantity.Torque));
             }
@@ -74,7 +67,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
                 {
                     // When the device has no attached data sources, aux is null and no zero source
                     // is added for an auxiliary test.
-                    var aux = deviceDataSources?.Where(x => x.Id == testConfig.Aux1Id || x.Id == testConfig.Aux2Id)
+                    var aux = deviceDataSources?.OfType<IMeasuringDevice>().Where(x => x.Id == testConfig.Aux1Id || x.Id == testConfig.Aux2Id)
                                    .ToList();
                     if (aux?.Count > 0)
                     {
@@ -117,7 +110,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
             if (testConfig.PreconditionEnabled)
             {
                 df3Test.StartConditionStage.IsEnabled = testConfig.PreconditionEnabled;
-                var preconditionType = testConfig.PreconditionType;
+                var preconditionType = (EQuantity)testConfig.PreconditionType;
                 df3Test.StartConditionStage.DataSource = new DataSourceDescriptor(preconditionType.ToString(), EDataSource.Primary, preconditionType);
                 // The value is stored as "number unit" text, and only the number before the first
                 // space is used. For example, "5 N" gives 5. The parse uses the current culture,
@@ -129,7 +122,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
                 {
                     EQuantity.Length => new MtmExtensionParameter(new Amount(startConditionValue, df3Test.StartConditionStage.DataSource.Unit)),
                     EQuantity.Time => new MtmTimeParameter(new Amount(startConditionValue, df3Test.StartConditionStage.DataSource.Unit)),
-                    EQuantity.Load => new MtmLoadParameter(new Amount(startConditionValue, df3Test.StartConditionStage.DataSource.Unit)),
+                    EQuantity.Load or EQuantity.Force => new MtmLoadParameter(new Amount(startConditionValue, df3Test.StartConditionStage.DataSource.Unit)),
                     EQuantity.Torque => new MtmTorqueParameter(new Amount(startConditionValue, df3Test.StartConditionStage.DataSource.Unit)),
                     _ => throw new ArgumentOutOfRangeException(nameof(df3Test.StartConditionStage)),
                 };
@@ -185,11 +178,11 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
                     breakDetector.DataSource = DataSourceDescriptor.PrimaryExtension;
                 }
 
-                if (testConfig.BreakDetectorType == BreakDetectorType.DetectorChange)
+                if (testConfig.BreakDetectorType == BreakDetectorType.FASTDROP)
                 {
                     breakDetector.ChangeType = MtmDetectorChange.EChangeType.BreakDetector;
                 }
-                else if (testConfig.BreakDetectorType == BreakDetectorType.DetectorPercent)
+                else if (testConfig.BreakDetectorType == BreakDetectorType.PERCENTAGEDROP)
                 {
                     breakDetector.ChangeType = MtmDetectorChange.EChangeType.Percentage;
                     breakDetector.ChangeValue = new MtmUnitlessParameter(testConfig.BreakDetectorValue);
@@ -219,12 +212,12 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
             }
             // A torque limit is also built as a load parameter in newtons. A stop limit of any
             // other type leaves Limit unset.
-            if (testConfig.StopLimitType == Measures.Load || testConfig.StopLimitType == Measures.Torque)
+            if (testConfig.StopLimitType == Measures.FORCE || testConfig.StopLimitType == Measures.TORQUE)
             {
                 var limit = double.Parse(testConfig.StopLimitValue.Split(" ")[0]);
                 driveLimit.Limit = new MtmLoadParameter(new Amount(limit, ForceUnits.Newton));
             }
-            else if (testConfig.StopLimitType == Measures.Time)
+            else if (testConfig.StopLimitType == Measures.TIME)
             {
                 var value = double.Parse(testConfig.StopLimitValue.Split(" ")[0]);
                 driveLimit.Limit = new MtmTimeParameter(new Amount(value, TimeUnits.Second));

@@ -59,6 +59,11 @@ namespace Jallatix.WebAgent.Core.Service
             return new ErrorLogResponse {Success = string.IsNullOrEmpty(errorMessage), Message = errorMessage};
         }
 
+        public async Task<DevicesStatusResponse> Get(DeviceStatus request)
+        {
+            return new DevicesStatusResponse { Device = await _apiController.GetDeviceStatus(request.Device) };
+        }
+
         public HealthCheckResponse Get(HealthCheck request)
         {
             var response = new HealthCheckResponse();

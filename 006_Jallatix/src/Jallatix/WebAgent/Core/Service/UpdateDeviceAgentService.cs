@@ -132,7 +132,7 @@ namespace Jallatix.WebAgent.Core.Service
         {
             Connections? connections = ConfigurationManager.GetSection("Connections") as Connections;
             string targetEnv = ApiController.TargetEnvironment.ToString();
-            ConnectionEnvironment env = connections!.Environments[targetEnv];
+            EnvironmentConfiguration env = connections!.Environments[targetEnv];
             string url = env.UpdateServiceUrl;
             ServiceStack.JsonServiceClient client = new ServiceStack.JsonServiceClient(url) { Timeout = new TimeSpan(0, 0, 5) };
 

@@ -7,6 +7,7 @@ using Jallatix.WebAgent.Core.Authentication;
 using Jallatix.WebAgent.Core.DeviceManagers;
 using Microsoft.AspNetCore.Http.Connections.Client;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Logging;
 using NLog;
 using NLog.Extensions.Logging;
 using RALMEFEN.DeviceAgent.Common;
@@ -87,7 +88,7 @@ namespace Jallatix.WebAgent.Core.SignalR
                     Logger.Info($"We are authenticated and connected to the hub. Sending last scanned devices:{devices.Length} to the hub for {this.DeviceManager.GetType().Name}");
                     // After a reconnect the hub is told the full current device state, since it
                     // may have missed changes while disconnected.
-                    OnDeviceStatusChanged(DeviceManager.MergeLastScannedDevices(devices));
+                    OnDeviceStatusChanged(DeviceManager.MergeLastScannedDevices(devices, true));
                 }
             }
         }
@@ -111,7 +112,7 @@ namespace Jallatix.WebAgent.Core.SignalR
         /// Never throws: with no connection the call is logged and dropped, and send errors are
         /// reported and swallowed.
         /// </summary>
-        protected async Task SafeSendCoreAsync(string requestMethod, string hubMethod, object[] args)
+        protected async Task SafeSendCoreAsync(string requestMethod, string hubMethod, params object[] args)
         {
             try
             {
@@ -165,7 +166,7 @@ namespace Jallatix.WebAgent.Core.SignalR
                 if (IsConnected)
                 {
                     // Rescans devices so the hub gets a fresh state after the reconnect.
-                    OnDeviceStatusChanged(DeviceManager.MergeLastScannedDevices(DeviceManager.ScanDevices(false)));
+                    OnDeviceStatusChanged(DeviceManager.MergeLastScannedDevices(DeviceManager.ScanDevices(false), true));
                 }
             }
             // Not reached if anything above throws, which would leave the semaphore held for every

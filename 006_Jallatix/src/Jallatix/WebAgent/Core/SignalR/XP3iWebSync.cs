@@ -1,4 +1,3 @@
-using CrystalControlWeb;
 using GarvoNia.DataLogging.API.ServiceModel.Data;
 using Microsoft.AspNetCore.SignalR.Client;
 using MoreLinq;

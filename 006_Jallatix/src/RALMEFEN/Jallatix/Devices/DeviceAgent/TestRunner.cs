@@ -97,7 +97,7 @@ namespace RALMEFEN.Jallatix.Devices.DeviceAgent
             if (Device == null)
             {
                 Logger.Debug("Couldn't find the device " + Request.Request.Name);
-                throw new Exception("Couldn't find the device " + Request.Request.Name);
+                throw new System.Exception("Couldn't find the device " + Request.Request.Name);
             }
 
             try
@@ -119,7 +119,7 @@ namespace RALMEFEN.Jallatix.Devices.DeviceAgent
                     }
                 });
             }
-            catch (Exception e)
+            catch (System.Exception e)
             {
                 // Releases any thread waiting on a prompt and disconnects before rethrowing, so
                 // the device is not left connected.

@@ -1,6 +1,6 @@
 using RALMEFEN.Devices;
 
-namespace RALMEFEN.Jallatix.Devices
+namespace RALMEFEN.Devices
 {
     /// <summary>
     /// Plain holder that pairs a command with its payload.

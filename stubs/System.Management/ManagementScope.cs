@@ -1,0 +1,14 @@
+// Stand-in for the System.Management package (WMI, which this machine lacks): a WMI namespace; the stand-in has only root\cimv2.
+namespace System.Management;
+
+public class ManagementScope
+{
+    public string Path { get; }
+
+    public ConnectionOptions Options { get; set; } = new ConnectionOptions();
+
+    public ManagementScope(string path)
+    {
+        Path = path;
+    }
+}
