@@ -1,7 +1,7 @@
 // Stand-in for a TCM motorised test stand (USB VID 1FA2, PID 4003) with a DF3 gauge behind it: its ASCII commands ended by
 // CRLF, answered "A,0" then data lines and "EOF" (*IDN?, SN, MN, U, S, M, *STATE?, *LOG?, TTY-PC, TTY-DF, jog [JGUP] [JGDN]
 // [JGSP], [RZ], [ZR]), factory tests (T?n names, T!n runs with a "[Y/n]" prompt answered Y or N, T??n[/i] results),
-// *DF2-LOOPBACK on/off passing everything else through to the gauge, and BOOT! handing it to its DFU boot loader (PID 4103).
+// *DF2-LOOPBACK on/off passing what is not its own command through to the gauge, and BOOT! handing it to its DFU boot loader (PID 4103).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,7 +14,7 @@ namespace DeviceStandIn;
 
 internal class TcmStand : SerialGauge
 {
-    private const string LoopbackCommand = "*DF2-LOOPBACK";
+    private static readonly string[] OwnPrefixes = { "*", "SN?", "SN!", "MN?", "MN!", "U?", "U!", "S?", "S!", "M?", "M!", "T?", "T!", "TTY-", "[", "BOOT!" };
     private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
     private static readonly (string Name, string[] Steps, string Prompt)[] FactoryTests =
     {
@@ -65,31 +65,24 @@ internal class TcmStand : SerialGauge
             {
                 var text = _pending.ToString();
                 var end = text.IndexOf("\r\n", StringComparison.Ordinal);
-                if (_loopback)
-                {
-                    // Passes all but its own loopback command on to the gauge.
-                    var own = text.IndexOf('*');
-                    if (own != 0)
-                    {
-                        var through = own < 0 ? text.Length : own;
-                        _pending.Remove(0, through);
-                        _gauge.Receive(text.Substring(0, through));
-                        continue;
-                    }
-
-                    if (!LoopbackCommand.StartsWith(text.Substring(0, Math.Min(text.Length, LoopbackCommand.Length)), StringComparison.Ordinal))
-                    {
-                        _pending.Remove(0, 1);
-                        _gauge.Receive("*");
-                        continue;
-                    }
-                }
-                else if (_prompt != null && text[0] is 'Y' or 'y' or 'N' or 'n')
+                if (_prompt != null && text[0] is 'Y' or 'y' or 'N' or 'n')
                 {
                     _pending.Remove(0, 1);
                     var answer = _prompt;
                     _prompt = null;
                     answer(text[0] is 'Y' or 'y');
+                    continue;
+                }
+
+                if (_loopback && !text.StartsWith("\r\n", StringComparison.Ordinal) && !OwnPrefixes.Any(p => text.StartsWith(p, StringComparison.Ordinal)))
+                {
+                    // Passes what is not its own command on to the gauge, up to the gauge's command end "!".
+                    if (OwnPrefixes.Any(p => p.StartsWith(text, StringComparison.Ordinal)))
+                        break;
+                    var through = text.IndexOf('!') + 1;
+                    through = through > 0 ? through : text.Length;
+                    _pending.Remove(0, through);
+                    _gauge.Receive(text.Substring(0, through));
                     continue;
                 }
 

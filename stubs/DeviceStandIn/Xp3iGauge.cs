@@ -122,7 +122,7 @@ internal class Xp3iGauge : LineGauge
         }
 
         if (command.StartsWith('?'))
-            return command == "?OPT" || _settings.ContainsKey(key) ? _settings[key] : "X,1";
+            return _settings.ContainsKey(key) ? _settings[key] : "X,1";
         if (command.StartsWith("~~", StringComparison.Ordinal))
             return Factory(command, argument);
         if (!command.StartsWith('!'))

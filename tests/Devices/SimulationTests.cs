@@ -29,8 +29,10 @@ public class SimulationTests
 
         Assert.True(events.Ended.Wait(5000));
         Assert.True(events.AutoStopped);
-        // The spike filter holds back the last readings of a run that ends on its own.
-        Assert.Equal(new[] { 1.5, 2.5, 3.5 }, events.Readings.Take(3).Select(r => r.PrimaryLoad.Value));
-        Assert.Equal(new[] { 10.0, 20.0, 30.0 }, events.Readings.Take(3).Select(r => Math.Round(r.Time.Value, 3)));
+        // Row n (time n x 10 ms) holds n.5 N. The reader starts before its spike filter is attached,
+        // and the filter holds back the last readings of a run that ends on its own, so only the
+        // rows in between are sure to arrive.
+        Assert.Contains(events.Readings, r => r.PrimaryLoad.Value == 3.5);
+        Assert.All(events.Readings, r => Assert.Equal(Math.Round(r.Time.Value) / 10 + 0.5, r.PrimaryLoad.Value));
     }
 }

@@ -22,7 +22,7 @@ public class WindowsServiceControllerTests : IDisposable
         while (!File.Exists(Path.Combine(folder, "stubs", "ServiceProcess", "sc.exe")))
             folder = Path.GetDirectoryName(folder);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(folder, "stubs", "ServiceProcess") + ":" + Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("SC_STANDIN_COMMAND", $"echo {Environment.ProcessId} > '{_record}'; touch '{_marker}'");
+        Environment.SetEnvironmentVariable("SC_STANDIN_COMMAND", $"touch '{_marker}'; echo {Environment.ProcessId} > '{_record}'");
         Directory.CreateDirectory(HostConfigurator.RunningServicesFolder);
         File.Delete(_record);
     }

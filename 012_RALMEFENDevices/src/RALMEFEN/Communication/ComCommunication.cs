@@ -42,10 +42,17 @@ public class ComCommunication : ICommunication
         _port = new SerialPort(settings.Connection, settings.BaudRate, settings.Parity, settings.DataBits, StopBits.One)
         {
             Handshake = settings.Handshake,
-            DtrEnable = settings.DtrEnable,
             Encoding = _encoding
         };
         _port.Open();
+        try
+        {
+            _port.DtrEnable = settings.DtrEnable;
+        }
+        catch (System.IO.IOException)
+        {
+            // A pseudo-terminal has no modem lines.
+        }
     }
 
     public void Close()
