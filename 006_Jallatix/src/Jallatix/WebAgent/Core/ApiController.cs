@@ -226,7 +226,8 @@ namespace Jallatix.WebAgent.Core
             try
             {
                 var s3 = new S3Manager(await IAuthentication._currentAuthManager.GetToken());
-                await s3.UploadErrorLogsAsync(user);
+                if (!await s3.UploadErrorLogsAsync(user))
+                    errorMessage = "Uploading the error logs failed.";
             }
             catch (Exception ex)
             {
