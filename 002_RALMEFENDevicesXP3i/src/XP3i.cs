@@ -929,7 +929,8 @@ namespace RALMEFEN.Devices.XP3i
             FirmwareVersion = FirmwareVersion,
             Logs = Logs,
             PasswordEnabled = PasswordEnabled,
-            Properties = FilterProperties(this)
+            Properties = FilterProperties(this),
+            Write = json => WriteNewConfiguration(json, new DeviceUpdateProperties()).All(r => r.Success)
         };
 
         public string Model { get; set; }

@@ -38,6 +38,7 @@ namespace Jallatix.WebAgent.Core
         public IEnumerable<DeviceManager> DeviceManagers { get; private set; }
         public void LoadDeviceManagers()
         {
+            RetireDeviceManagers();
             // Order matters: GetDeviceManager takes the first manager claiming a type, so an
             // earlier manager wins when two claim the same type.
             DeviceManagers = new List<DeviceManager> 
@@ -50,11 +51,24 @@ namespace Jallatix.WebAgent.Core
         }
 
         /// <summary>
+        /// Managers that are replaced no longer follow plug events or the hub.
+        /// </summary>
+        private void RetireDeviceManagers()
+        {
+            DeviceManagers?.ToList().ForEach(p =>
+            {
+                RALMEFEN.Jallatix.Devices.Helpers.SerialPortWatcher.Instance.Unregister(p);
+                p.WebSync?.Stop();
+            });
+        }
+
+        /// <summary>
         /// With no managers, scans return an empty array and every routed call returns null.
         /// </summary>
         public void LoadEmptyDeviceManagers()
         {
             Logger.Info("Clearing device managers..");
+            RetireDeviceManagers();
             DeviceManagers = new List<DeviceManager> { };
         }
 

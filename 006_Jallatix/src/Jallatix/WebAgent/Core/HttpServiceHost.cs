@@ -74,6 +74,8 @@ namespace Jallatix.WebAgent.Core {
                     ? new DateTime(time.Value.Ticks, DateTimeKind.Utc)
                         .ToString(System.Globalization.CultureInfo.InvariantCulture)
                     : null;
+
+                JsConfig<System.Text.StringBuilder>.SerializeFn = text => text.ToString();
             }
         }
 

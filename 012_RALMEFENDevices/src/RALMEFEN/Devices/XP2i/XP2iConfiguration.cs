@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 
 namespace RALMEFEN.Devices.XP2i;
 
 /// <summary>
-/// Snapshot of an XP2i-family gauge's configuration. Settings are written through the device
-/// itself, so a property cannot be set here.
+/// Snapshot of an XP2i-family gauge's configuration. Settings set here (by the names of
+/// <see cref="Config"/>) are written to the gauge on Save, through <see cref="Write"/>.
 /// </summary>
 public class XP2iConfiguration : IDeviceConfiguration
 {
@@ -23,11 +24,19 @@ public class XP2iConfiguration : IDeviceConfiguration
     public IProperty this[string name]
     {
         get => Properties.FirstOrDefault(p => p.Name == name);
-        set => throw new NotSupportedException($"{name} is written through the device, not its configuration");
+        set => _changes[typeof(Config).GetProperty(name) != null && Write != null ? name : throw new NotSupportedException($"{name} is not a setting of this gauge")] = value?.Value;
     }
+
+    /// <summary>Writes settings, given as an EditableConfiguration in JSON, to the gauge; false when one failed.</summary>
+    public Func<string, bool> Write { get; set; }
+
+    private readonly Dictionary<string, object> _changes = new Dictionary<string, object>();
 
     public void Save()
     {
+        if (_changes.Count > 0 && !Write(JsonSerializer.Serialize(new { Config = _changes })))
+            throw new InvalidOperationException("The gauge refused a setting");
+        _changes.Clear();
     }
 
     /// <summary>The gauge's settings as exchanged in JSON with the cloud; null means not set.</summary>

@@ -42,7 +42,22 @@ namespace Jallatix.WebAgent.Core.SignalR
             this.DeviceManager = deviceManager as DeviceManager;
             // Any sign-in or sign-out stops the current hub connection and, when authenticated,
             // opens a new one.
-            IAuthentication.AuthChanged += async (o, events) => { await UpdateConnection(); };
+            IAuthentication.AuthChanged += OnAuthChanged;
+        }
+
+        private async void OnAuthChanged(object o, EventArgs events) => await UpdateConnection();
+
+        /// <summary>
+        /// Leaves the hub for good: no reconnect on sign-in or on a dropped connection.
+        /// </summary>
+        public void Stop()
+        {
+            IAuthentication.AuthChanged -= OnAuthChanged;
+            if (Connection != null)
+            {
+                Connection.Closed -= OnHubConnectionClosed;
+                _ = Connection.StopAsync();
+            }
         }
 
         public bool HaveDeviceConnected(DeviceInfo[] deviceInfo)
