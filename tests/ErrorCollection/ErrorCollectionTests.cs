@@ -34,7 +34,7 @@ namespace Jallatix.Tests.ErrorCollection
                 Assert.Equal(id + "recent.log", zip[id + "recent.log"]);
                 Assert.DoesNotContain(id + "old.log", zip.Keys);
                 Assert.Contains("Hardware Information", zip["SystemInformation.txt"]);
-                Assert.Contains("FIRMWARE:", zip["AMETEKSTCDeviceAgentFirmwareAuthorizationInfo.txt"]);
+                Assert.Contains("FIRMWARE:", zip.Single(e => e.Key.EndsWith("DeviceAgentFirmwareAuthorizationInfo.txt")).Value);
                 Assert.DoesNotContain(zip.Keys, k => k.StartsWith("Event")); // Mono has no event log
             }
             finally { File.Delete(recent); File.Delete(old); }
