@@ -1,5 +1,6 @@
 // Stand-in for the crystal server's /S3Access (temporary keys for a signed-in user) and for Amazon S3 object uploads:
-// PUT /{bucket}/{key} (path style, by the AWS SDK or a pre-signed URL with any query) stores the body under s3/{bucket}/{key}.
+// PUT /{bucket}/{key} (path style, by the AWS SDK or a pre-signed URL with any query) stores the body under s3/{bucket}/{key};
+// a large file comes as a multipart upload (POST ?uploads, PUT ?partNumber&uploadId, POST ?uploadId), joined on completion.
 using System.Security.Cryptography;
 using System.Text;
 using GarvoNia.DataLogging.API.ServiceModel;
@@ -27,12 +28,30 @@ public static class S3StandIn
             var body = new MemoryStream();
             await r.Body.CopyToAsync(body);
             var content = IsAwsChunked(r) ? Unchunk(body.ToArray()) : body.ToArray();
-            var file = Path.Combine(folder, bucket, key);
+            var file = r.Query.ContainsKey("uploadId") ? Path.Combine(folder, ".uploads", r.Query["uploadId"], r.Query["partNumber"]) : Path.Combine(folder, bucket, key);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             await File.WriteAllBytesAsync(file, content);
             app.Logger.LogInformation("S3 PUT {Bucket}/{Key}: {Length} bytes{Chunked}", bucket, key, content.Length, IsAwsChunked(r) ? " (aws-chunked)" : "");
             r.HttpContext.Response.Headers.ETag = $"\"{Convert.ToHexString(MD5.HashData(content)).ToLowerInvariant()}\"";
             return Results.Ok();
+        });
+        app.MapPost("/{bucket}/{**key}", (string bucket, string key, HttpRequest r) =>
+        {
+            if (!Directory.Exists(Path.Combine(folder, bucket)))
+                return Results.Text($"<Error><Code>NoSuchBucket</Code><Message>The specified bucket does not exist</Message><BucketName>{bucket}</BucketName></Error>", "application/xml", statusCode: 404);
+            const string ns = "xmlns=\"http://s3.amazonaws.com/doc/2006-03-01/\"";
+            if (r.Query.ContainsKey("uploads"))
+                return Results.Text($"<InitiateMultipartUploadResult {ns}><Bucket>{bucket}</Bucket><Key>{key}</Key><UploadId>{Guid.NewGuid():N}</UploadId></InitiateMultipartUploadResult>", "application/xml");
+            var parts = Path.Combine(folder, ".uploads", r.Query["uploadId"]);
+            var file = Path.Combine(folder, bucket, key);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            using (var joined = File.Create(file))
+                foreach (var part in Directory.GetFiles(parts).OrderBy(f => int.Parse(Path.GetFileName(f))))
+                    using (var input = File.OpenRead(part))
+                        input.CopyTo(joined);
+            Directory.Delete(parts, true);
+            app.Logger.LogInformation("S3 multipart upload {Bucket}/{Key} completed", bucket, key);
+            return Results.Text($"<CompleteMultipartUploadResult {ns}><Bucket>{bucket}</Bucket><Key>{key}</Key><ETag>\"{Guid.NewGuid():N}\"</ETag></CompleteMultipartUploadResult>", "application/xml");
         });
     }
 

@@ -176,6 +176,8 @@ namespace Jallatix.Tests.Cloud
             {
                 Assert.Equal(EnvironmentType.Staging, (await _api.GetAsync(new EnvironmentQuery())).Environment);
                 Assert.False((await _api.GetAsync(new AuthDto())).IsAuthenticated);
+                // The switch prepares the new environment's sign-in in the background.
+                await Until(async () => (await _api.PostAsync(new AuthDto())).Link, link => link?.Contains("client_id=device-agent-staging") == true);
                 Assert.Contains("signed in", await SignIn());
                 Assert.Equal("Admin", (await Send<ApplicationResponse>(HttpMethod.Post, new UserAppData { ApplicationName = "CrystalControlWeb" })).AccessLevel);
             }
