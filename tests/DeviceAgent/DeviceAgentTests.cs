@@ -89,24 +89,9 @@ namespace Jallatix.Tests.DeviceAgent
             Assert.Contains("T0 PASS", motorDrive);
         }
 
-        /// <summary>A DfuSe file with one image at 0x08000000 that starts with its version text, for the gauge's boot loader VID/PID.</summary>
-        private static byte[] DfuSe(string version, ushort pid)
-        {
-            var image = Encoding.ASCII.GetBytes(version + "\0").Concat(Enumerable.Range(0, 3000).Select(i => (byte)i)).ToArray();
-            var target = Encoding.ASCII.GetBytes("Target").Concat(new byte[1 + 4 + 255]).Concat(BitConverter.GetBytes(8 + image.Length))
-                .Concat(BitConverter.GetBytes(1)).Concat(BitConverter.GetBytes(0x08000000)).Concat(BitConverter.GetBytes(image.Length)).Concat(image);
-            var body = Encoding.ASCII.GetBytes("DfuSe\u0001").Concat(BitConverter.GetBytes(11 + 274 + 8 + image.Length)).Append((byte)1).Concat(target)
-                .Concat(new byte[] { 0, 0, (byte)pid, (byte)(pid >> 8), 0xA2, 0x1F, 0x1A, 0x01, (byte)'U', (byte)'F', (byte)'D', 16 }).ToArray();
-            var crc = 0xFFFFFFFFu; // the DFU suffix's CRC-32, without the final inversion
-            foreach (var b in body)
-            {
-                crc ^= b;
-                for (var bit = 0; bit < 8; bit++)
-                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
-            }
-
-            return body.Concat(BitConverter.GetBytes(crc)).ToArray();
-        }
+        /// <summary>A DfuSe file whose image starts with its version text, for the gauge's boot loader.</summary>
+        private static byte[] DfuSe(string version, ushort pid) => XP3iAgent.XP3iAgentTests.DfuSe(0x08000000,
+            Encoding.ASCII.GetBytes(version + "\0").Concat(Enumerable.Range(0, 3000).Select(i => (byte)i)).ToArray(), pid);
 
         [Theory(Timeout = 200000)]
         [InlineData("DF3", "1.5.0")]

@@ -157,13 +157,13 @@ namespace Jallatix.Tests.XP3iAgent
             Assert.False(gone.IsActive);
         }
 
-        /// <summary>A DfuSe file (prefix, one target with one element, suffix with its CRC) for the XP3i's boot loader.</summary>
-        internal static byte[] DfuSe(uint address, byte[] data)
+        /// <summary>A DfuSe file (prefix, one target with one element, suffix with its CRC) for a boot loader, the XP3i's by default.</summary>
+        internal static byte[] DfuSe(uint address, byte[] data, ushort pid = 0x3103)
         {
             var target = Encoding.ASCII.GetBytes("Target").Concat(new byte[260]).Concat(BitConverter.GetBytes(data.Length + 8)).Concat(BitConverter.GetBytes(1))
                 .Concat(BitConverter.GetBytes(address)).Concat(BitConverter.GetBytes(data.Length)).Concat(data).ToArray();
             var file = Encoding.ASCII.GetBytes("DfuSe").Concat(new byte[] { 1 }).Concat(BitConverter.GetBytes(11 + target.Length)).Concat(new byte[] { 1 }).Concat(target)
-                .Concat(new byte[] { 0xFF, 0xFF, 0x03, 0x31, 0xA2, 0x1F, 0x1A, 0x01, (byte)'U', (byte)'F', (byte)'D', 16 }).ToArray();
+                .Concat(new byte[] { 0xFF, 0xFF, (byte)pid, (byte)(pid >> 8), 0xA2, 0x1F, 0x1A, 0x01, (byte)'U', (byte)'F', (byte)'D', 16 }).ToArray();
             var crc = 0xFFFFFFFFu;
             foreach (var b in file)
             {
