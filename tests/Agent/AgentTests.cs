@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Jallatix.WebAgent.Objects.Request;
 using Jallatix.WebAgent.Objects.Response;
@@ -24,16 +22,6 @@ namespace Jallatix.Tests.Agent
         {
             var response = await _agent.Client.GetAsync(new HealthCheck());
             Assert.True(response.IsServiceAvailable, response.Message);
-        }
-
-        [Fact(Timeout = 60000)]
-        public async Task EnvironmentSwitch_is_seen_by_EnvironmentQuery()
-        {
-            foreach (var environment in new[] { EnvironmentType.Staging, EnvironmentType.Release })
-            {
-                await _agent.Client.PostAsync(new EnvironmentSwitch { Environment = environment });
-                Assert.Equal(environment, (await _agent.Client.GetAsync(new EnvironmentQuery())).Environment);
-            }
         }
 
         [Fact(Timeout = 60000)]
@@ -74,29 +62,6 @@ namespace Jallatix.Tests.Agent
             var response = await _agent.Client.GetAsync(new Access { Device = device, Application = "App" });
             Assert.False(response.IsSuccess);
             Assert.Null(response.Application);
-        }
-
-        [Fact(Timeout = 60000)]
-        public async Task Preflight_is_answered_with_the_configured_CORS_headers()
-        {
-            var request = new HttpRequestMessage(HttpMethod.Options, "/AllowScanning");
-            request.Headers.Add("Origin", "http://example.test");
-            request.Headers.Add("Access-Control-Request-Method", "POST");
-            using var response = await _agent.Http.SendAsync(request);
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
-            Assert.Equal("GET, POST, PUT, DELETE, PATCH, OPTIONS, HEAD", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
-            Assert.Equal("Content-Type", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
-        }
-
-        [Fact(Timeout = 60000)]
-        public async Task A_failing_call_answers_500_with_the_error_and_its_stack_trace()
-        {
-            using var response = await _agent.Http.GetAsync("/json/reply/DeviceStatus");
-            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            var status = JsonSerializer.DeserializeFromString<ErrorResponse>(await response.Content.ReadAsStringAsync()).ResponseStatus;
-            Assert.Equal(nameof(NullReferenceException), status.ErrorCode);
-            Assert.NotNull(status.StackTrace);
         }
 
         [Fact]

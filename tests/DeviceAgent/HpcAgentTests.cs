@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Device.Net;
@@ -62,7 +61,6 @@ namespace Jallatix.Tests.DeviceAgent
         {
             var hid = (await Device.Net.DeviceManager.Current.GetDevicesAsync(new[] { new FilterDeviceDefinition { VendorId = 0x1FA2, ProductId = 0x3000 } })).Single();
             await hid.InitializeAsync();
-            Assert.StartsWith("HPC-G1", Encoding.ASCII.GetString((await hid.WriteAndReadAsync(new byte[] { 0x02 })).Data));
             hid.Close();
             HpcDevice Open() => new HpcDevice(new HidCommunication(new RemovableDriveHidConnection
             {

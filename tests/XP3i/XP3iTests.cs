@@ -101,7 +101,7 @@ public class XP3iTests
         var port = new ScriptedCommunication { Device = ScriptedCommunication.Ascii(("?VEX", "0.9.1\r\n")) };
         using var bootLoader = new UsbGauge(0x3103, new byte[] { 0, 0, 0, 0, 5, 0 });
         var file = Path.GetTempFileName();
-        File.WriteAllBytes(file, DfuSe(0x08000000, new byte[] { 1, 2, 3 }));
+        File.WriteAllBytes(file, XP3iAgent.XP3iAgentTests.DfuSe(0x08000000, new byte[] { 1, 2, 3 }));
         var gauge = new UnconfiguredXP3i(port);
         var progress = new List<ProgressEventArgs>();
         gauge.FirmwareUpdating += (_, e) => progress.Add(e);
@@ -114,28 +114,6 @@ public class XP3iTests
         Assert.Equal("?VEX\r\n!BOOT\r\n", port.WrittenText);
         Assert.Contains(bootLoader.Written, w => w.Skip(5).SequenceEqual(new byte[] { 1, 2, 3 }));
         Assert.All(progress, p => Assert.True(p.IsSuccess));
-    }
-
-    /// <summary>A DfuSe file of one element, for any device (VID and PID FFFF).</summary>
-    private static byte[] DfuSe(uint address, byte[] data)
-    {
-        var target = new byte[274];
-        Encoding.ASCII.GetBytes("Target").CopyTo(target, 0);
-        target[270] = 1;
-        var image = Encoding.ASCII.GetBytes("DfuSe\u0001").Concat(new byte[5]).Concat(target)
-            .Concat(BitConverter.GetBytes(address)).Concat(BitConverter.GetBytes(data.Length)).Concat(data).ToArray();
-        BitConverter.GetBytes(image.Length).CopyTo(image, 6);
-        image[10] = 1;
-        var file = image.Concat(new byte[] { 0, 0, 0xFF, 0xFF, 0xFF, 0xFF, 0x1A, 1, (byte)'U', (byte)'F', (byte)'D', 16 }).ToArray();
-        var crc = 0xFFFFFFFFu;
-        foreach (var b in file)
-        {
-            crc ^= b;
-            for (var i = 0; i < 8; i++)
-                crc = (crc & 1) != 0 ? crc >> 1 ^ 0xEDB88320u : crc >> 1;
-        }
-
-        return file.Concat(BitConverter.GetBytes(crc)).ToArray();
     }
 
     [Fact]
