@@ -212,11 +212,7 @@ namespace ServiceStack
         {
             string contentType = null;
             foreach (var header in method.GetCustomAttributes<AddHeaderAttribute>().Concat(method.DeclaringType.GetCustomAttributes<AddHeaderAttribute>()))
-            {
                 contentType ??= header.ContentType;
-                if (header.Name != null)
-                    ctx.Response.Headers[header.Name] = header.Value;
-            }
             if (result == null)
             {
                 ctx.Response.StatusCode = (int)HttpStatusCode.NoContent;

@@ -7,13 +7,11 @@ namespace ServiceStack
 {
     public class CorsFeature : IPlugin
     {
-        public const string DefaultMethods = "GET, POST, PUT, DELETE, OPTIONS";
-        public const string DefaultHeaders = "Content-Type";
         private readonly string _allowedOrigins;
         private readonly string _allowedMethods;
         private readonly string _allowedHeaders;
 
-        public CorsFeature(string allowedOrigins = "*", string allowedMethods = DefaultMethods, string allowedHeaders = DefaultHeaders)
+        public CorsFeature(string allowedOrigins, string allowedMethods, string allowedHeaders)
         {
             _allowedOrigins = allowedOrigins;
             _allowedMethods = allowedMethods;

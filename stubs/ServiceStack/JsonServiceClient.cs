@@ -16,13 +16,6 @@ namespace ServiceStack
     public class WebServiceException : Exception
     {
         public WebServiceException(string message) : base(message) { }
-
-        public int StatusCode { get; set; }
-        public string StatusDescription { get; set; }
-        public string ResponseBody { get; set; }
-        public ResponseStatus ResponseStatus { get; set; }
-        public string ErrorCode => ResponseStatus?.ErrorCode ?? StatusDescription;
-        public string ErrorMessage => ResponseStatus?.Message;
     }
 
     public class JsonServiceClient : IDisposable
@@ -33,7 +26,7 @@ namespace ServiceStack
 
         public JsonServiceClient(string baseUrl) => BaseUri = baseUrl.TrimEnd('/');
 
-        public string BaseUri { get; set; }
+        public string BaseUri { get; }
         public TimeSpan? Timeout { get; set; }
 
         public void AddHeader(string name, string value) => _headers[name] = value;
@@ -85,10 +78,7 @@ namespace ServiceStack
                 var body = await response.Content.ReadAsStringAsync();
                 ResponseStatus status = null;
                 try { status = JsonSerializer.DeserializeFromString<ErrorResponse>(body)?.ResponseStatus; } catch (Exception) { }
-                throw new WebServiceException(status?.Message ?? response.ReasonPhrase)
-                {
-                    StatusCode = (int)response.StatusCode, StatusDescription = response.ReasonPhrase, ResponseBody = body, ResponseStatus = status
-                };
+                throw new WebServiceException(status?.Message ?? response.ReasonPhrase);
             }
             if (typeof(T) == typeof(byte[]))
                 return (T)(object)await response.Content.ReadAsByteArrayAsync();

@@ -17,13 +17,11 @@ namespace ServiceStack
 
     public class ServerEventsFeature : IPlugin
     {
-        public string StreamPath { get; set; } = "/event-stream";
-
         public void Register(AppHostBase appHost)
         {
             var events = new MemoryServerEvents();
             appHost.Container.AddSingleton<IServerEvents>(events);
-            appHost.RawHttpHandlers[StreamPath] = events.SubscribeAsync;
+            appHost.RawHttpHandlers["/event-stream"] = events.SubscribeAsync;
         }
     }
 

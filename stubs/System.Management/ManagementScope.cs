@@ -3,12 +3,9 @@ namespace System.Management;
 
 public class ManagementScope
 {
-    public string Path { get; }
-
     public ConnectionOptions Options { get; set; } = new ConnectionOptions();
 
     public ManagementScope(string path)
     {
-        Path = path;
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the System.Management package (WMI, which this machine lacks): reads the WQL the callers send
-// (SELECT props FROM class [WITHIN n] [WHERE conditions with = <> LIKE ISA, AND, OR, NOT, brackets] [GROUP WITHIN n]).
+// (SELECT props FROM class [WITHIN n] [WHERE conditions with = LIKE ISA, joined by OR] [GROUP WITHIN n]).
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -10,7 +10,7 @@ namespace System.Management;
 
 internal class WqlQuery
 {
-    private static readonly Regex Tokens = new Regex(@"\s*('(?:\\.|[^'\\])*'|""(?:\\.|[^""\\])*""|<>|!=|[=(),*]|[\w.]+)");
+    private static readonly Regex Tokens = new Regex(@"\s*('(?:\\.|[^'\\])*'|""(?:\\.|[^""\\])*""|[=,*]|[\w.]+)");
     private readonly List<string> _tokens;
     private int _position;
     private Func<ManagementBaseObject, bool> _where = o => true;
@@ -64,25 +64,12 @@ internal class WqlQuery
 
     private Func<ManagementBaseObject, bool> Or()
     {
-        var left = And();
+        var left = Condition();
         while (Accept("OR"))
         {
             var l = left;
-            var r = And();
-            left = o => l(o) || r(o);
-        }
-
-        return left;
-    }
-
-    private Func<ManagementBaseObject, bool> And()
-    {
-        var left = Condition();
-        while (Accept("AND"))
-        {
-            var l = left;
             var r = Condition();
-            left = o => l(o) && r(o);
+            left = o => l(o) || r(o);
         }
 
         return left;
@@ -90,26 +77,12 @@ internal class WqlQuery
 
     private Func<ManagementBaseObject, bool> Condition()
     {
-        if (Accept("NOT"))
-        {
-            var inner = Condition();
-            return o => !inner(o);
-        }
-
-        if (Accept("("))
-        {
-            var inner = Or();
-            Expect(")");
-            return inner;
-        }
-
         var property = Next();
         var op = Next().ToUpperInvariant();
         var literal = Literal(Next());
         Func<object, bool> test = op switch
         {
             "=" => v => Text(v) != null && string.Equals(Text(v), literal, StringComparison.OrdinalIgnoreCase),
-            "<>" or "!=" => v => Text(v) != null && !string.Equals(Text(v), literal, StringComparison.OrdinalIgnoreCase),
             "LIKE" => Like(literal),
             "ISA" => v => v is ManagementBaseObject o && string.Equals(o.ClassName, literal, StringComparison.OrdinalIgnoreCase),
             _ => throw new ManagementException($"Unsupported operator '{op}'")

@@ -1,17 +1,13 @@
-// Stand-in for Amazon.Extensions.CognitoAuthentication's CognitoUserPool (not served here): names the pool and app client.
+// Stand-in for Amazon.Extensions.CognitoAuthentication's CognitoUserPool (not served here): the pool a CognitoUser is made
+// with; the stand-in keeps its users by the app client id that CognitoUser holds.
 using Amazon.CognitoIdentityProvider;
 
 namespace Amazon.Extensions.CognitoAuthentication
 {
     public class CognitoUserPool
     {
-        public string PoolID { get; }
-        public string ClientID { get; }
-
         public CognitoUserPool(string poolID, string clientID, AmazonCognitoIdentityProviderClient provider)
         {
-            PoolID = poolID;
-            ClientID = clientID;
         }
     }
 }

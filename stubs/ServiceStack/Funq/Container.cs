@@ -13,8 +13,6 @@ namespace Funq
 
         public T Resolve<T>() => (T)(TryResolve(typeof(T)) ?? throw new InvalidOperationException("Required dependency of type " + typeof(T).Name + " could not be resolved."));
 
-        public T TryResolve<T>() => (T)TryResolve(typeof(T));
-
         public object TryResolve(Type type) =>
             _instances.TryGetValue(type, out var found) ? found : _instances.Values.FirstOrDefault(type.IsInstanceOfType);
     }

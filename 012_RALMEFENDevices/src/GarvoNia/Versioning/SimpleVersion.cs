@@ -35,8 +35,6 @@ namespace GarvoNia.Versioning
             (_major, _minor, _patch, _build) = (n[0], n.ElementAtOrDefault(1), n.ElementAtOrDefault(2), n.Length == 4 ? n[3] : null);
         }
 
-        public static SimpleVersion Parse(string version) => new SimpleVersion(version);
-
         public int CompareTo(SimpleVersion other)
         {
             var result = _major.CompareTo(other._major);
