@@ -110,7 +110,8 @@ internal class TcmStand : SerialGauge
             var key = m.Groups[1].Value + (m.Groups[2].Value == "??" ? "?" : "");
             if (m.Groups[2].Value.StartsWith('?'))
                 Data(_settings[key]);
-            else if (key is "SN" or "MN" && _state is not ("FACT" or "UNP"))
+            else if (key is "SN" or "MN" && _state is not ("FACT" or "UNP")
+                     || key == "S" && !double.TryParse(m.Groups[3].Value, NumberStyles.Float, Invariant, out _))
                 Reply("N,0");
             else
             {
