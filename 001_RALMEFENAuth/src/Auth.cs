@@ -53,8 +53,8 @@ namespace RALMEFEN.Auth
                 // as failure and yields null.
                 if (authResponse.AuthenticationResult != null)
                 {
-                    // The refresh token is kept apart from the user because later refreshes build
-                    // a new session from it.
+                    // The refresh token is also kept in a field; later refreshes build a new
+                    // session from the refreshed user's own refresh token.
                     _refreshId = user.SessionTokens.RefreshToken;
                     return user;
                 }
@@ -107,7 +107,7 @@ namespace RALMEFEN.Auth
                     SessionTokens = new CognitoUserSession(
                         currentUser.SessionTokens.IdToken,
                         string.Empty,
-                        _refreshId,
+                        currentUser.SessionTokens.RefreshToken,
                         currentUser.SessionTokens.IssuedTime,
                         DateTime.Now.AddHours(1))
                 };
@@ -128,9 +128,9 @@ namespace RALMEFEN.Auth
                     Logger.Info($"Token is valid?: {currentUser?.SessionTokens?.IsValid()}");
                     Logger.Info($"Current User - Issued @: {currentUser?.SessionTokens?.IssuedTime}");
                     Logger.Info($"Current User - Expiring @: {currentUser?.SessionTokens?.ExpirationTime}");
-                    // The next refresh is scheduled for the full new lifetime, with no one-minute
-                    // margin as on the first run.
-                    _timer.Change(TimeSpan.FromSeconds(authResponse.AuthenticationResult.ExpiresIn), System.Threading.Timeout.InfiniteTimeSpan);
+                    // The next refresh is scheduled one minute before the new expiry, as on the
+                    // first run.
+                    _timer.Change(TimeSpan.FromSeconds(authResponse.AuthenticationResult.ExpiresIn).Subtract(TimeSpan.FromMinutes(1)), System.Threading.Timeout.InfiniteTimeSpan);
                 }
             }
             catch (Exception x)
