@@ -315,6 +315,12 @@ namespace RALMEFEN.Devices.XP3i
                     return RetryRead(dataRead, endOfContentIndicators, readByLines, timeoutSafety);
                 }
 
+                // A resumed read hands back whatever it received so the caller can keep it.
+                if (!retry)
+                {
+                    return dataRead.ToString();
+                }
+
                 _communication.Flush();
                 Logger.Error(e,"Error while reading until end of response.Could not get any data from com port likely timed out");
             }
@@ -336,13 +342,21 @@ namespace RALMEFEN.Devices.XP3i
             int timeoutSafety = 0)
         {
             Logger.Info("Timed out when reading Meta data response. Retrying read again");
-            var remainingData = Policy
+            var remainingData = new StringBuilder();
+            Policy
                 .Handle<Exception>()
                 .WaitAndRetry(3, retryAttempt => TimeSpan.FromSeconds(1))
-                .Execute(() => ReadUntilEndOfResponse(endOfContentIndicators, readByLines, timeoutSafety,
-                    retry: false));
-            // An inner read that fails without data returns an empty string rather than throwing,
-            // so the Polly retries do not fire in that case.
+                .ExecuteAndCapture(() =>
+                {
+                    remainingData.Append(ReadUntilEndOfResponse(endOfContentIndicators, readByLines, timeoutSafety,
+                        retry: false));
+                    if (!endOfContentIndicators.Exists(i => (dataRead.ToString() + remainingData).Contains(i)))
+                    {
+                        throw new TimeoutException("End of response not reached.");
+                    }
+                });
+            // Each inner read returns what it received; a read that has not reached an indicator
+            // is retried and its data is kept.
             dataRead.Append(remainingData);
 
             // If no indicator is found even after the retries, the partial data is discarded and
