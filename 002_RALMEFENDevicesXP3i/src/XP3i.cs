@@ -582,6 +582,7 @@ namespace RALMEFEN.Devices.XP3i
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                return new PasswordCheck() { ValidPassword = false, GaugeLocked = true };
             }
             Logger.Info("XP3i is not password protected.");
             return new PasswordCheck() { ValidPassword = true, GaugeLocked = false };
