@@ -24,10 +24,11 @@ public static class Program
             hostConfig.Service<HttpServiceHost>(serviceConfig =>
             {
                 serviceConfig.ConstructUsing(() => new HttpServiceHost());
-                // The async lambda returns once Start yields, so Topshelf may report the service
-                // as started before startup finishes.
-                serviceConfig.WhenStarted(async ws => await ws.Start());
-                serviceConfig.WhenStopped(async ws => await ws.Stop());
+                // Start runs the web host until it shuts down, so it is not waited on; a fault in it
+                // goes to the service exception handler. Stop is waited on, so Topshelf reports the
+                // service as stopped only after the host has stopped.
+                serviceConfig.WhenStarted(ws => ws.Start().ContinueWith(t => OnServiceException(t.Exception), TaskContinuationOptions.OnlyOnFaulted));
+                serviceConfig.WhenStopped(ws => ws.Stop().GetAwaiter().GetResult());
             });
             hostConfig.OnException(OnServiceException);
 
