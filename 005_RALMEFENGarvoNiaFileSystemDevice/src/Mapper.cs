@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using NLog;
@@ -24,7 +25,7 @@ namespace RALMEFEN.GarvoNia.FileSystemDevices
 				var CTAttributeValue = AttributeHelper.GetConstFieldAttributeValue<T,
 				   ConfigureAttribute, ConfigureAttribute>(instance, prop.Name, x => x);
 				if (CTAttributeValue.IsSettable && CTAttributeValue.XmlConfigurationType == configurationType)
-					dictionary.Add(string.IsNullOrEmpty(CTAttributeValue.Name) ? prop.Name : CTAttributeValue.Name, prop.GetValue(instance, null)?.ToString());
+					dictionary.Add(string.IsNullOrEmpty(CTAttributeValue.Name) ? prop.Name : CTAttributeValue.Name, (prop.GetValue(instance, null) as IFormattable)?.ToString(null, CultureInfo.InvariantCulture) ?? prop.GetValue(instance, null)?.ToString());
 			}
 
 			return dictionary;
@@ -71,7 +72,7 @@ namespace RALMEFEN.GarvoNia.FileSystemDevices
 					object safeValue;
 					try
 					{
-						safeValue = Convert.ChangeType(prop.Value, safeType);
+						safeValue = Convert.ChangeType(prop.Value, safeType, CultureInfo.InvariantCulture);
 					}
 					catch (Exception e)
 					{
