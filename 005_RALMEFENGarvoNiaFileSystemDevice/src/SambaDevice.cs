@@ -157,12 +157,15 @@ namespace RALMEFEN.GarvoNia.FileSystemDevices
 					upgradeMonitor.TrackError(bossac.StandardError);
 					Logger.Debug("Waiting for FW upgrade to finish");
 					bossac.WaitForExit();
+					if (bossac.ExitCode != 0)
+					{
+						throw new InvalidOperationException("bossac exited with code " + bossac.ExitCode);
+					}
 					Logger.Debug("Upgrade finished, rebooting device");
                     // Gives the device time to settle after bossac exits, before the reset is
                     // written.
                     Thread.Sleep(1000);
-					// The device is reset even if bossac exited with an error, because the exit
-					// code is never checked.
+					// The device is reset only when bossac exited successfully.
 					ResetDevice();
 					Logger.Debug("Upgrade complete");
 					upgradeMonitor.Progress(100, "Upgrade Complete");
