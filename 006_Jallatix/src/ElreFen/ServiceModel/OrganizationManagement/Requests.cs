@@ -24,7 +24,7 @@ namespace ElreFen.ServiceModel.OrganizationManagement
     }
 
     [Route("/JoinOrganization")]
-    public class JoinOrganizationRequest : IReturn<CreateOrganizationRequest>
+    public class JoinOrganizationRequest : IReturn<RegistrationResponse>
     {
         public virtual string JwtRequestToken { get; set; }
         /// <summary>
