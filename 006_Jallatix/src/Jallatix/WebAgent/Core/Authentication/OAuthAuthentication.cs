@@ -165,6 +165,19 @@ public class OAuthAuthentication : IAuthentication
             _tokenStorage.AccessToken = refreshTokenResult.AccessToken;
             _tokenStorage.AccessExpires = refreshTokenResult.AccessTokenExpiration;
             _tokenStorage.IdentityToken = refreshTokenResult.IdentityToken;
+            if (!string.IsNullOrEmpty(refreshTokenResult.RefreshToken))
+            {
+                _tokenStorage.RefreshToken = refreshTokenResult.RefreshToken;
+                try
+                {
+                    await File.WriteAllTextAsync(_authFile, DataEncryptor.Encrypt(_tokenStorage.RefreshToken));
+                    File.Encrypt(_authFile);
+                }
+                catch (Exception e)
+                {
+                    LogManager.GetCurrentClassLogger().Error(e, "Could not store refresh token for later use.");
+                }
+            }
         }
     }
 
