@@ -787,6 +787,10 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
         public virtual async Task<DeviceInfo[]> AttachedDataSourceInfo(DeviceInfo deviceInfo)
         {
             var device = await GetDevice(deviceInfo, false);
+            if (device == null)
+            {
+                return new DeviceInfo[0];
+            }
             var alreadyConnected = device.Connected;
             if (!alreadyConnected)
             {
