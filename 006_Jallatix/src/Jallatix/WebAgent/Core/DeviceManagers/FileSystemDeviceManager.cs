@@ -22,12 +22,12 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
         protected override PropertyResponse[] GetDeviceProperties(IDeviceConfiguration configuration)
         {
             // Constant properties are left out, so only settings that can change are reported.
-            // Every value is sent as its ToString() text, and a null Value throws.
+            // Every value is sent as its ToString() text, and a null Value is sent as null.
             return configuration.Properties
                                 .Where(property => !property.IsConstant)
                                 .Select(property => new PropertyResponse
                                 {
-                                    Property = new KeyValuePair<string, object>(property.Name, property.Value.ToString())
+                                    Property = new KeyValuePair<string, object>(property.Name, property.Value?.ToString())
                                 }).ToArray();
         }
         /// <summary>
