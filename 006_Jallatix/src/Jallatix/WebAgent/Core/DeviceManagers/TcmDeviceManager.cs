@@ -134,7 +134,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
         {
             // Common configurations for both BreakDetector and DriveLimit
             var breakDetector = BuildDetectorChange(testConfig, model);
-            var driveLimit = BuildDriveLimit(testConfig);
+            var driveLimit = testConfig.StopLimitEnabled ? BuildDriveLimit(testConfig) : null;
 
             df3Test.LimitStage.IsEnabled = testConfig.StopLimitEnabled;
 
