@@ -120,6 +120,7 @@ namespace Jallatix.WebAgent.Core {
                                 firmwareFile);
                         }
                         if (!DoesFileMatchHash(firmwareFile, firmwareToDownload.PackageHash)) {
+                            File.Delete(firmwareFile);
                             throw new Exception("Downloaded file hash did not match the reported file hash");
                         }
                     }
