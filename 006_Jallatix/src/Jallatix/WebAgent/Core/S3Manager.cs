@@ -78,7 +78,8 @@ namespace Jallatix.WebAgent.Core {
                     stream.Headers.Add("Content-Type", "text/csv");
 
                     var client = new HttpClient();
-                    await client.PutAsync(preSignedUrl, stream);
+                    var response = await client.PutAsync(preSignedUrl, stream);
+                    response.EnsureSuccessStatusCode();
                 }
             }
             catch(Exception e) {
