@@ -39,6 +39,10 @@ namespace Jallatix.WebAgent.Core.Service
                 var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ConfigurationManager.AppSettings["DataFolder"], "Installers");
                 string installerFile = Path.Combine(folder, filename);
                 Logger.Info($"Installing DeviceAgent installer to {installerFile}.");
+                if (File.Exists(installerFile) && !DoesFileMatchHash(installerFile, update.PackageHash))
+                {
+                    File.Delete(installerFile);
+                }
                 if (!File.Exists(installerFile))
                 {
                     using (HttpClient client = new HttpClient())
