@@ -96,7 +96,7 @@ internal class HPC50WebSync : SignalrClient
             return;
         }
 
-        var xmlResponses = devices.Select(device => new Dictionary<string, object>
+        var xmlResponses = devices.Where(p => p.IsActive && CrystalControlWebUtility.IsHpc50Device(p)).Select(device => new Dictionary<string, object>
         {
             { "SerialNumber", device.SerialNo },
             { "DeviceXml", ((HpcConfiguration)device.Device.ReadConfiguration()).ReadConfigurationsAsSingleXml() },
