@@ -158,6 +158,8 @@ namespace Jallatix.WebAgent.Core.SignalR
         private async Task RetryHubConnect()
         {
             await HubConnectionSemaphore.WaitAsync();
+            try
+            {
             if (IsConnected == false)
             {
                 var retryCount = HubRetryCount;
@@ -184,9 +186,13 @@ namespace Jallatix.WebAgent.Core.SignalR
                     OnDeviceStatusChanged(DeviceManager.MergeLastScannedDevices(DeviceManager.ScanDevices(false), true));
                 }
             }
-            // Not reached if anything above throws, which would leave the semaphore held for every
+            }
+            finally
+            {
+            // Released even if anything above throws, so the semaphore is never left held for every
             // client.
             HubConnectionSemaphore.Release();
+            }
         }
 
         private async Task<bool> TryConnect()
