@@ -416,10 +416,9 @@ internal class XP3iWebSync : SignalrClient
 
     private void OnSetUserPassword(string serialNumber, DeviceUpdateProperties properties)
     {
-        // success starts true, so the reply reports success if SetPassword throws after... no; it
-        // reports true only when the exception comes before the result is read, as with a null
-        // device.
-        var success = true;
+        // success starts false, so the reply reports failure when an exception comes before the
+        // result is read, as with a null device.
+        var success = false;
         var error = "";
         var hasPassword = false;
         try
@@ -448,7 +447,7 @@ internal class XP3iWebSync : SignalrClient
     }
     private void OnResetUserPassword(string serialNumber, DeviceUpdateProperties properties)
     {
-        var success = true;
+        var success = false;
         var error = "";
         var hasPassword = true;
         try
