@@ -205,7 +205,16 @@ namespace CommonDeviceCommunication
                 {
                     Thread.Sleep(waitBeforeReading);
                 }
-                var response = ReadUntilEndOfResponse(endOfContentIndicators, readByLines, timeoutSafety);
+                var originalTimeOut = _communication.TimeOut;
+                string response;
+                try
+                {
+                    response = ReadUntilEndOfResponse(endOfContentIndicators, readByLines, timeoutSafety);
+                }
+                finally
+                {
+                    _communication.TimeOut = originalTimeOut;
+                }
 
                 if (!skipLogResponse)
                 {
@@ -231,8 +240,8 @@ namespace CommonDeviceCommunication
                     {
                         dataRead.Append(_communication.ReadLine());
                     }
-                    // The timeout grows by timeoutSafety after every read and is never restored,
-                    // so it carries over to later calls. For example, 1000 ms with a safety of 200
+                    // The timeout grows by timeoutSafety after every read and is restored by the
+                    // caller once the response has been read. For example, 1000 ms with a safety of 200
                     // becomes 1600 ms after three reads.
                     _communication.TimeOut = _communication.TimeOut + timeoutSafety;
                     foreach (var endOfContentIndicator in endOfContentIndicators)
