@@ -1,3 +1,4 @@
+using System.Globalization;
 using StandardUnits;
 using RALMEFEN.Jallatix.Devices.Helpers;
 using RALMEFEN.Jallatix.Devices.Interfaces;
@@ -40,9 +41,9 @@ namespace RALMEFEN.Jallatix.Devices
             {
                 if (!_reader.EndOfStream)
                 {
-                    // Empty fields are dropped, so a blank column shifts the later values onto the
-                    // wrong units. A short line throws and marks the whole reading as Invalid.
-                    var readings = _reader!.ReadLine()!.Split(",", StringSplitOptions.RemoveEmptyEntries);
+                    // Empty fields are kept, so every value stays in its own column. A short line or a
+                    // blank field throws and marks the whole reading as Invalid.
+                    var readings = _reader!.ReadLine()!.Split(",");
                     var gaugeReading = new AsciiGaugeResponse(MeasuringDevice!.DataSourceDescriptorId, true)
                     {
                         Tag = true
@@ -119,7 +120,7 @@ namespace RALMEFEN.Jallatix.Devices
                     {
                         _dataSimulationFunc.Add((readings, index, gaugeReading) =>
                         {
-                            gaugeReading.Readings.Add(MeasurementBase.TimeIdentifier, new Amount((float)Convert.ToDecimal(readings[index]), _unitList[index]).ConvertedTo(TimeUnits.MilliSecond));
+                            gaugeReading.Readings.Add(MeasurementBase.TimeIdentifier, new Amount((float)Convert.ToDecimal(readings[index], CultureInfo.InvariantCulture), _unitList[index]).ConvertedTo(TimeUnits.MilliSecond));
                         });
                     }
                     else
@@ -129,7 +130,7 @@ namespace RALMEFEN.Jallatix.Devices
                         var dsId = _deviceBase.GetDataSourceDescriptorId(pair.Value);
                         _dataSimulationFunc.Add((readings, index, gaugeReading) =>
                         {
-                            gaugeReading.Readings[dsId] = new Amount(Convert.ToSingle(Convert.ToDecimal(readings[index])), _unitList[index]);
+                            gaugeReading.Readings[dsId] = new Amount(Convert.ToSingle(Convert.ToDecimal(readings[index], CultureInfo.InvariantCulture)), _unitList[index]);
                         });
                     }
 
