@@ -51,6 +51,7 @@ namespace RALMEFEN.Jallatix.Devices
             AsciiGaugeResponse.ResetReadings();
             base.Stop();
             DriveOffset = null;
+            _testStarted = null;
         }
 
         internal override void CompleteAdding()
