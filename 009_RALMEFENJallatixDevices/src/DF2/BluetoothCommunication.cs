@@ -15,7 +15,8 @@ namespace RALMEFEN.Jallatix.Devices.DF2
     /// </summary>
     public class BluetoothCommunication : ICommunication
     {
-        private readonly BluetoothClient _bluetoothClient;
+        private BluetoothClient _bluetoothClient;
+        private bool _clientClosed;
         private readonly BluetoothConnection _bluetoothConnection;
         private NetworkStream _deviceStream;
         public int TimeOut { get; set; } = 500;
@@ -42,6 +43,7 @@ namespace RALMEFEN.Jallatix.Devices.DF2
         public void Close()
         {
             _bluetoothClient.Close();
+            _clientClosed = true;
         }
 
         public void Flush()
@@ -51,6 +53,11 @@ namespace RALMEFEN.Jallatix.Devices.DF2
 
         public void Open()
         {
+            if (_clientClosed)
+            {
+                _bluetoothClient = new BluetoothClient();
+                _clientClosed = false;
+            }
             _bluetoothClient.Connect(_bluetoothConnection.BluetoothDeviceInfo.DeviceAddress, BluetoothService.SerialPort);
             if (_bluetoothClient.Connected)
             {
@@ -78,14 +85,15 @@ namespace RALMEFEN.Jallatix.Devices.DF2
         {
             int tryCount = 3;
             byte[] readBuffer = new byte[numberOfBytes];
+            int offset = 0;
 
             // Always loops 4 times with a 500 ms sleep, so each call takes about 2 seconds. Each
-            // read writes from offset 0, so a later chunk overwrites an earlier one.
+            // read appends after the bytes already received.
             do
             {
-                if (_deviceStream.DataAvailable)
+                if (_deviceStream.DataAvailable && offset < readBuffer.Length)
                 {
-                    _deviceStream.Read(readBuffer, 0, readBuffer.Length);
+                    offset += _deviceStream.Read(readBuffer, offset, readBuffer.Length - offset);
                 }
                 Thread.Sleep(500);
             } while (tryCount-- > 0);
@@ -111,15 +119,16 @@ namespace RALMEFEN.Jallatix.Devices.DF2
         {
             int tryCount = 3;
             byte[] readBuffer = new byte[numberOfBytes > 0 ? numberOfBytes : 1024];
+            int offset = 0;
 
             do
             {
-                if (_deviceStream.DataAvailable)
+                if (_deviceStream.DataAvailable && offset < readBuffer.Length)
                 {
-                    await _deviceStream.ReadAsync(readBuffer, 0, readBuffer.Length);
+                    offset += await _deviceStream.ReadAsync(readBuffer, offset, readBuffer.Length - offset);
                 }
-                // Thread.Sleep blocks the calling thread even in this async method.
-                Thread.Sleep(500);
+                // Waits between reads without blocking the calling thread.
+                await Task.Delay(500);
             } while (tryCount-- > 0);
 
             return readBuffer;
