@@ -96,10 +96,10 @@ namespace RALMEFEN.Jallatix.Devices.DF2
             var requiredMode = (int)mode;
             string currentOperatingMode = GetOperatingMode(peakModes, out var peakCurrentMode);
             Logger.Debug("Current operating Mode " + currentOperatingMode);
-            if (peakCurrentMode == -1)
+            if (peakCurrentMode == -1 || currentOperatingMode.Contains("DC-MODE"))
             {
-                // DC mode is left first; peakCurrentMode stays -1 and so adds one press to the
-                // count.
+                // DC mode is left first, which puts the gauge in N-MODE; an index equal to the list
+                // length then gives the count from normal mode.
                 if (!string.IsNullOrWhiteSpace(currentOperatingMode) && currentOperatingMode.Contains("DC-MODE"))
                 {
                     Logger.Debug("Device is in DC MODE while setting PeakMode. Thus changing to N-MODE");
