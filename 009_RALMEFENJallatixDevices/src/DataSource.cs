@@ -126,13 +126,13 @@ namespace RALMEFEN.Jallatix.Devices
                 dsIdentification = response.Data.ToString();
             }
 
-            if (!string.IsNullOrEmpty(dsIdentification))
+            if (dsIdentification != null)
             {
                 try
                 {
                     Name = dsIdentification.ToString();
-                    // Expects "model serial unit" or "model unit"; a one-word reply throws and the
-                    // unit falls back to lbf.
+                    // Expects "model serial unit" or "model unit"; an empty or one-word reply throws
+                    // and the unit falls back to lbf.
                     var status = Name.Split(" ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                     Model = status[0];
                     if (status.Length > 2)
