@@ -66,6 +66,11 @@ namespace RALMEFEN.Jallatix.Devices
                 {
                     Logger.Error(e, "Error occured while updating firmware for AxM datasource- " + _measuringSource.Id);
                     updateResult.Error = e.Message;
+                    try
+                    {
+                        df3Device.DeviceOperations.DeviceAccess.EnableSecurity(false, EDf3User.Super.ToString(), string.Empty);
+                    }
+                    catch { }
                 }
             }
             return updateResult;
