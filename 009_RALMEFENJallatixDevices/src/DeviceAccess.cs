@@ -53,9 +53,9 @@ namespace RALMEFEN.Jallatix.Devices
                 EDf3User df3User;
                 if (Enum.TryParse(user, true, out df3User))
                 {
-                    // The old and new passwords are sent ASCII-encoded and joined with no
+                    // The old and new passwords are sent UTF-8-encoded and joined with no
                     // separator; for example "ab" and "cd" become the 4 bytes of "abcd".
-                    byte[] data = Encoding.ASCII.GetBytes(oldPwd + newPwd);
+                    byte[] data = Encoding.UTF8.GetBytes(oldPwd + newPwd);
                     CommandBuilder.Execute(CommandBuilder.Build(EDf3Command.ADMINPASSWORD, EAccess.Set, new object[] { data }, Convert.ToByte(df3User)));
                     return;
                 }
