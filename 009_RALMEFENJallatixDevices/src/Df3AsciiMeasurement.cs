@@ -177,9 +177,9 @@ namespace RALMEFEN.Jallatix.Devices
                     // Values[0] may contains a primaryreading. merge PR into indvidual peak to keep the reading mode central.
                     int index = 0;
                     // Values are taken in order, one per enabled data source within each row;
-                    // index runs on across rows, so the array length must equal rows times sources
-                    // or indexing overruns.
-                    for (int i = 0; i < values.Length; i++)
+                    // index runs on across rows, so the row count is the array length divided by
+                    // the number of sources.
+                    for (int i = 0; i < values.Length / Math.Max(1, this.GetMeasurementEnabledDataSources().Count()); i++)
                     {
                         PeakReading peakReading = null;
 
