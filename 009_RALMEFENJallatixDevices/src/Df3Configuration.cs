@@ -531,7 +531,7 @@ namespace RALMEFEN.Jallatix.Devices
                 int categoryValue = Convert.ToInt32(value[0]);
                 var returnValue = new TestStopCondition
                 {
-                    Enabled = categoryValue == 0
+                    Enabled = categoryValue > 0
                 };
 
                 if (returnValue.Enabled && categoryValue <= 3)
@@ -552,10 +552,10 @@ namespace RALMEFEN.Jallatix.Devices
                             break;
                     }
 
-                    // Bytes 1 to 4 carry the value. A category above zero is read as a float, and
-                    // otherwise as an int.
+                    // Bytes 1 to 4 carry the value. Category 1 (time) is read as an int, and
+                    // otherwise as a float.
                     var data = new ByteBlock(value).GetSubData(1, 4);
-                    float val = categoryValue > 0 ? ByteBlock.ToFloat(data.ToArray()) : ByteBlock.ToInt(data.ToArray());
+                    float val = categoryValue != 1 ? ByteBlock.ToFloat(data.ToArray()) : ByteBlock.ToInt(data.ToArray());
                     returnValue.Value = new Amount(val, BaseUnits.GetBaseUnit(category));
                 }
                 else
