@@ -65,6 +65,8 @@ namespace RALMEFEN.Jallatix.Devices
                 var stageProcessors = new List<StageProcessor>();
                 var isDriveStageAvailable = false;
                 IsStartConditionEnabled = false;
+                _preloadReadingPacketOffset = null;
+                BreakDetectedValue = null;
                 _preSequenceStage.Clear();
                 _postSequenceStage.Clear();
                 do
