@@ -227,7 +227,7 @@ namespace RALMEFEN.Jallatix.Devices
         public void OnEventArrived(EventArrivedEventArgs args, bool pluggedIn)
         {
             // Only removal events count, and only while not connected. The device id must contain
-            // "VID_x & PID_y", spaces included.
+            // "VID_x&PID_y".
             if (!pluggedIn)
             {
                 if (!Connected)
@@ -241,7 +241,7 @@ namespace RALMEFEN.Jallatix.Devices
                         {
                             if (GetVidPid(out var vid, out var pid))
                             {
-                                var vidPid = $"VID_{vid} & PID_{pid}";
+                                var vidPid = $"VID_{vid}&PID_{pid}";
 
                                 if (usbDeviceId.Contains(vidPid))
                                 {
