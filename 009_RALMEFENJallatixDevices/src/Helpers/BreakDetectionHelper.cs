@@ -36,9 +36,9 @@ internal class BreakDetectionHelper
     {
         _stageMachineDrive = stageMachineDrive;
 
-        // Only an enabled change detector sets _detectorChange and _valueInvoke; Reset is called
-        // regardless and dereferences _detectorChange, so a missing or disabled detector fails
-        // here.
+        // Only an enabled change detector sets _detectorChange and _valueInvoke; Reset and
+        // HasDetected skip their work without it, so a missing or disabled detector never
+        // detects.
         var detector = _stageMachineDrive.Detectors[0] as MtmDetectorChange;
         if (detector is { IsEnabled: true })
         {
@@ -117,6 +117,7 @@ internal class BreakDetectionHelper
 
     public void Reset()
     {
+        if (_detectorChange == null) return;
         // The threshold is converted to the data source unit so it compares directly with values
         // from _valueInvoke.
         _absoluteThreshold = ((dynamic)_detectorChange.Threshold.Value).ConvertedTo(DataSource.Unit);
@@ -134,6 +135,7 @@ internal class BreakDetectionHelper
         BreakDetectedValue = null;
         _breakCompareReadingValue = null;
         _breakCompareReading = null;
+        _currentReading = null;
         _count = 0;
         _logger.Trace("Break Detector is attached:{0}:{1}", _detectorChange.ChangeType, _detectorChange.ChangeValue);
     }
@@ -146,7 +148,7 @@ internal class BreakDetectionHelper
     internal bool HasDetected(IReadingPacket readingPacket)
     {
         var detected = false;
-        if (_detectorChange.AutoDetectionEnabled == false)
+        if (_detectorChange != null && _detectorChange.AutoDetectionEnabled == false)
         {
             StoreBreakCompareReading(_currentReading);
             _currentReading = readingPacket;
