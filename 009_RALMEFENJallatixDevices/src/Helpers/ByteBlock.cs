@@ -240,7 +240,7 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
 
         /// <summary>
         /// Works on the space-separated hex text, so a pattern match is aligned to the text form;
-        /// the result is rebuilt through the binary string path.
+        /// the result is rebuilt by parsing the hex text back into bytes.
         /// </summary>
         public ByteBlock Replace(byte[] src, byte[] dest)
         {
@@ -251,7 +251,7 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
             byteBlockAsStr = GetSubString(0, Length);
             sourceByteBlock = new ByteBlock(src);
             destinationByteBlock = new ByteBlock(dest);
-            return new ByteBlock(byteBlockAsStr.Replace(sourceByteBlock.ToString(), destinationByteBlock.ToString()), EFormat.Binary);
+            return new ByteBlock(new ByteBlock(byteBlockAsStr.Replace(sourceByteBlock.ToString(), destinationByteBlock.ToString()), EFormat.Hex).Reverse().ToArray());
         }
 
 
@@ -280,7 +280,7 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
                 case TypeCode.Byte:
                 case TypeCode.SByte:
                 case TypeCode.Char:
-                    BitConverter.ToChar(_data.ToArray(), 0);
+                    resultString = BitConverter.ToChar(_data.ToArray(), 0).ToString();
                     break;
                 case TypeCode.Double:
                 case TypeCode.Decimal:
