@@ -57,7 +57,9 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
         private static byte[] ExtractDataFromResponse(this byte[] response)
         {
             return response != null &&
-                   response[_lengthPosition] != 0
+                   response.Length > _lengthPosition &&
+                   response[_lengthPosition] != 0 &&
+                   response.Length > _lengthPosition + response[_lengthPosition]
                        ? response.ToList().GetRange(_lengthPosition + 1, response[_lengthPosition]).ToArray()
                        : null;
         }
