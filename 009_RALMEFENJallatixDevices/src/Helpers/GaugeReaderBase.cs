@@ -168,14 +168,19 @@ public abstract class GaugeReaderBase<T>
         Interval = 0;
 
         Logger.Debug("Wait for all threads to get exit");
-        _processingTasks.ForEach(p => p.Wait());
-        Logger.Debug("All threads exited...");
-
-        // The task list is cleared only after every task has finished, so a later Start never
-        // waits on tasks from this run.
-        _processingTasks.Clear();
-        _readBufferQueue.Clear();
-        _frameBufferQueue.Clear();
+        try
+        {
+            Task.WaitAll(_processingTasks.ToArray());
+            Logger.Debug("All threads exited...");
+        }
+        finally
+        {
+            // The task list is cleared only after every task has finished, so a later Start never
+            // waits on tasks from this run.
+            _processingTasks.Clear();
+            _readBufferQueue.Clear();
+            _frameBufferQueue.Clear();
+        }
 
         Logger.Debug("StopReading completed successfully");
     }
