@@ -125,7 +125,9 @@ public static class MtmExtensions
         detector.AutoDetectionEnabled = bdDetector.AutoDetectionEnabled;
         detector.Threshold = bdDetector.Threshold.Clone();
         detector.ChangeType = bdDetector.ChangeType;
-        detector.ChangeValue = bdDetector.ChangeValue.Clone();
+        detector.ChangeValue = bdDetector.ChangeValue.Value is TypedUnits.Amount
+            ? bdDetector.ChangeValue.Clone()
+            : bdDetector.ChangeValue;
 
         // The stop condition is cloned through its own Clone and cast back; a
         // non-TestStopCondition result becomes null.
