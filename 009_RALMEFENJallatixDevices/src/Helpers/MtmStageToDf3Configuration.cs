@@ -99,11 +99,15 @@ public static class MtmStageToDf3Configuration
 
             if (mtmBreakDetector.ChangeType == EChangeType.DropPercentage)
             {
-                // The percentage is set only when the change value is an Amount; otherwise
-                // PercentageDrop keeps its default.
+                // The percentage is set when the change value is an Amount or a unitless parameter;
+                // otherwise PercentageDrop keeps its default.
                 if (mtmBreakDetector.ChangeValue.Value is Amount changeValue)
                 {
                     breakDetector.PercentageDrop = changeValue.Value;
+                }
+                else if (mtmBreakDetector.ChangeValue is MtmUnitlessParameter unitlessValue)
+                {
+                    breakDetector.PercentageDrop = Convert.ToSingle(unitlessValue.Value);
                 }
             }
         }
