@@ -234,7 +234,10 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
             if (isSpuriousPrimary || isSpuriousExtension)
             {
                 _consecutiveSpuriousCount++;
-                _spuriousIndices.Add(length - 1);
+                if (isSpuriousExtension && !_spuriousIndices.Contains(length - 2))
+                    _spuriousIndices.Add(length - 2);
+                if (isSpuriousPrimary)
+                    _spuriousIndices.Add(length - 1);
                 Logger.Debug($"Spurious reading detected at index {length - 1}, consecutive count: {_consecutiveSpuriousCount}");
             }
             else if (_consecutiveSpuriousCount > 0)
@@ -273,8 +276,8 @@ namespace RALMEFEN.Jallatix.Devices.Helpers
                 _blockingReadingCollection.Add(AsciiDataSimulation.GetAndRemove(_filter, 0));
             }
 
-            _spuriousPrimaryTracker = isSpuriousPrimary;
-            _spuriousExtensionTracker = isSpuriousExtension;
+            _spuriousPrimaryTracker = isSpuriousPrimary || (_consecutiveSpuriousCount > 0 && _spuriousPrimaryTracker);
+            _spuriousExtensionTracker = isSpuriousExtension || (_consecutiveSpuriousCount > 0 && _spuriousExtensionTracker);
         }
 
         /// <summary>
