@@ -379,7 +379,7 @@ public class Measurement : MeasurementBase
                     null));
                 // The collection mode value doubles as the gauge command code, so the mode is
                 // configured before STARTTEST.
-                ExecuteDataSourceOne(MeasuringDevices.FirstOrDefault(),
+                ExecuteDataSourceOne(GetMeasurementEnabledDataSources().FirstOrDefault(),
                     (EDf3Command) CollectionMode,
                     EAccess.Set, new object[] {burstInterval}, true);
 
