@@ -221,7 +221,7 @@ public class ModbusCommand<T> : DeviceCommand, ICommandExecute<ICommunication> w
             return result;
         }
         var rawData = new ByteBlock(responsePayload);
-        return ParseData(rawData, dataLength, _accessType, _commandAttribute.TypeCodes, _commandAttribute.Length);
+        return ParseData(rawData, dataLength, _commandAttribute != null ? _accessType : EAccess.Set, _commandAttribute?.TypeCodes, _commandAttribute?.Length ?? default);
     }
 
     /// <summary>
@@ -236,6 +236,7 @@ public class ModbusCommand<T> : DeviceCommand, ICommandExecute<ICommunication> w
         //4. read datalength + 1 checksum bytes - payload
         do
         {
+            lock (communication)
             try
             {
                 // A one-byte read that throws is caught below and the loop polls again while
@@ -374,9 +375,9 @@ public class ModbusCommand<T> : DeviceCommand, ICommandExecute<ICommunication> w
                 {
                     case System.TypeCode.SByte:
                     case System.TypeCode.Byte:
-                        // A byte-array value takes all dataLength bytes from runningIndex, not
+                        // A byte-array value takes all remaining bytes from runningIndex, not
                         // just one.
-                        tempValue = commandResponseLength > 1 ? dataBlock.GetSubData(runningIndex, dataLength).ToArray() : dataBlock[runningIndex];
+                        tempValue = commandResponseLength > 1 ? dataBlock.GetSubData(runningIndex, dataLength - runningIndex).ToArray() : dataBlock[runningIndex];
                         break;
 
                     case System.TypeCode.Int16:
