@@ -74,9 +74,8 @@ internal class Operations : IOperations, IDataSourceCalibration, ICalibration
                 if (result != null && result.Length == 3)
                 {
                     var distance = new Amount(Convert.ToSingle(result[1]), _measuringDevice.GaugeBaseUnit).ConvertedTo(_measuringDevice.BaseUnit);
-                    // Add throws on a duplicate timestamp, so two overload records with the same
-                    // time end the whole read with an exception.
-                    overloads.Add(Configuration.UIntToDateTime(Convert.ToUInt32(result[2])), distance);
+                    // Records sharing a timestamp keep the later record's value.
+                    overloads[Configuration.UIntToDateTime(Convert.ToUInt32(result[2]))] = distance;
                 }
             }
         }
@@ -151,9 +150,9 @@ internal class Operations : IOperations, IDataSourceCalibration, ICalibration
                 }
                 catch (System.Exception e)
                 {
-                    // A read failure is only logged at Debug level, so the caller gets back
-                    // whatever text had arrived before the failure, possibly empty.
+                    // A read failure is logged and passed on to the caller.
                     Logger.Debug(e, "Error occured while reading data from " + file);
+                    throw;
                 }
                 finally
                 {
@@ -325,8 +324,9 @@ internal class Operations : IOperations, IDataSourceCalibration, ICalibration
     }
     public void SetCompleted(DateTime nextCalibrationDate)
     {
-        // The date given here is stored as the last calibration date, not as a due date.
-        SetCalibrationDate(nextCalibrationDate);
+        // The current time is stored as the last calibration date and the given date as the due date.
+        SetCalibrationDate(DateTime.Now);
+        SetCalibrationDue(nextCalibrationDate);
     }
     public void SetCalibrationDate(DateTime dateTime)
     {
