@@ -576,11 +576,11 @@ namespace RALMEFEN.Jallatix.Devices
         }
 
         /// <summary>
-        /// Strips NUL padding first and then whitespace, so "12.3\0\0 " becomes "12.3".
+        /// Strips whitespace, then NUL padding, then whitespace again, so "12.3\0\0 " becomes "12.3".
         /// </summary>
         public string ToNullTruncatedString(string value)
         {
-            return value?.Trim('\0').Trim();
+            return value?.Trim().Trim('\0').Trim();
         }
     }
 }
