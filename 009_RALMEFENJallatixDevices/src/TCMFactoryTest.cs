@@ -239,10 +239,12 @@ namespace RALMEFEN.Jallatix.Devices
             try
             {
                 var availableTests = Tests.ToList();
-                // Tests are matched by name. An unknown name becomes index -1, and indexing Tests
-                // with it later throws; that is caught below and returns false. With no names
+                // Tests are matched by name. An unknown name becomes index -1 and fails the run
+                // before any test starts; that is caught below and returns false. With no names
                 // given, every test runs.
                 _remainingTests = tests != null && tests.Any() ? tests.Select(test => availableTests.IndexOf(test)).ToList() : Enumerable.Range(0, availableTests.Count).ToList();
+                if (_remainingTests.Contains(-1))
+                    throw new ArgumentException("Unknown test name", nameof(tests));
                 Logger.Debug("Run Test:" + string.Join(",", _remainingTests));
                 InitiateTestRun();
             }
