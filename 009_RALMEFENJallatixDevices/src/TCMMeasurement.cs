@@ -201,16 +201,20 @@ namespace RALMEFEN.Jallatix.Devices
         }
 
         /// <summary>
-        /// Sends the mode command repeatedly until the gauge reports the requested mode; this never
-        /// returns if the gauge never reports it.
+        /// Sends the mode command repeatedly until the gauge reports the requested mode; this throws
+        /// if the gauge cycles back to a mode already seen without reporting it.
         /// </summary>
         public override void SetMode(string mode)
         {
             var ready = false;
+            var seenModes = new HashSet<string?>();
             // The mode value is never sent, so each command steps the gauge to its next mode.
             while (!ready)
             {
-                ready = GetCurrentMode() == mode;
+                var currentMode = GetCurrentMode();
+                ready = currentMode == mode;
+                if (!ready && !seenModes.Add(currentMode))
+                    throw new ArgumentException($"The gauge does not report the mode '{mode}'.", nameof(mode));
                 if (!ready)
                     CommandBuilder.Execute(CommandBuilder.Build(ETcmModbusCommand.Mode, EAccess.Set));
             }
