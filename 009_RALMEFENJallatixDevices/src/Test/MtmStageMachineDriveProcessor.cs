@@ -89,7 +89,7 @@ namespace RALMEFEN.Jallatix.Devices.Test
                             // With a staged packet the limit is relative to its offset, so a limit
                             // of 5 with an offset reading of 2 goes up while the reading stays
                             // below 7.
-                            IsIncreasing = currentReading < (_absoluteStopLimit + _valueInvoke.Invoke((StagedReadingPacket)reading));
+                            IsIncreasing = currentReading < (_absoluteStopLimit + _valueInvoke.Invoke(reading.DriveOffset));
                         }
                         else
                         {
@@ -124,7 +124,7 @@ namespace RALMEFEN.Jallatix.Devices.Test
                         // Uses the absolute distance, so a reading of 3 from an offset of 8 gives
                         // 5, whatever the direction of travel.
                         var limitActual = (reading - offsetReading).Abs();
-                        isActive = IsIncreasing ? limitActual < _absoluteStopLimit : limitActual > _absoluteStopLimit;
+                        isActive = limitActual < _absoluteStopLimit.Abs();
                     }
                     else
                     {
