@@ -61,6 +61,11 @@ namespace RALMEFEN.Test.Creation
         /// </summary>        
         public EStageValidation Validate()
         {
+            if (Value == null && Type != ESpeedType.Constant)
+            {
+                Logger.Trace("MtmSpeed.Validate - no speed value");
+                return EStageValidation.InvalidSpeed;
+            }
             // Check validity of the units for the data source
             switch (Type)
             {
@@ -72,8 +77,8 @@ namespace RALMEFEN.Test.Creation
                         Logger.Trace("MtmSpeed.Validate - invalid data source for extension rate: " + ((DataSource)?.ToString()));
                         return EStageValidation.InvalidSpeed;
                     }
-                    // Value must be non-null here; a null Value throws rather than returning
-                    // InvalidSpeed.
+                    // Value is non-null here; a null Value has already returned InvalidSpeed
+                    // above.
                     if (!Value.IsDimensionOf(StandardUnits.SpeedUnits.MilliMeterPerSecond))
                     {
                         Logger.Trace("MtmSpeed.Validate - invalid units for crosshead rate: " + Value.ToString());
@@ -1685,12 +1690,12 @@ namespace RALMEFEN.Test.Creation
         public String ToScript()
         {
             // The script starts with the entry count, followed by key,value pairs, e.g. two
-            // entries give "2,0.5,10,1.5,20". The numbers are formatted with the current culture.
+            // entries give "2,0.5,10,1.5,20". The numbers are formatted with the invariant culture.
             String returnValue = System.Convert.ToString(this.Count);
 
             foreach (KeyValuePair<Single, Single> pair in this)
             {
-                returnValue += String.Format(",{0},{1}", pair.Key, pair.Value);
+                returnValue += String.Format(System.Globalization.CultureInfo.InvariantCulture, ",{0},{1}", pair.Key, pair.Value);
             }
             return returnValue;
         }
