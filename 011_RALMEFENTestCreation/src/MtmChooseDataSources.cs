@@ -66,9 +66,9 @@ namespace RALMEFEN.Test.Creation
         }
                
         public void SetSelected(DataSourceDescriptor ds) {
-            // Duplicates are not rejected. Selecting the same descriptor twice adds it twice, and
-            // then one ClearSelected still leaves it selected.
-            _ds.Add(ds);
+            // Selecting a descriptor that is already selected does nothing, so one ClearSelected
+            // clears it.
+            if (!_ds.Contains(ds)) _ds.Add(ds);
         }
 
         public void SetSelected(EDataSource ds, StandardUnits.EQuantity quantity) {
