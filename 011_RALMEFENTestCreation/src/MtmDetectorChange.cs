@@ -82,10 +82,10 @@ namespace RALMEFEN.Test.Creation
                         list.Add(result);
                     }
                     else {
-                        // A fixed threshold of zero counts as missing. This cast assumes Value is
-                        // an Amount, so a Float or Boolean threshold that validated as StageOK
-                        // would throw here.
-                        if ((Threshold.Value as Amount).Value == 0.0d) {
+                        // A fixed threshold of zero counts as missing. Only an Amount value is
+                        // checked for zero; a Float or Boolean threshold that validated as StageOK
+                        // is not.
+                        if ((Threshold.Value as Amount)?.Value == 0.0d) {
                             list.Add(EStageValidation.ThresholdIsMandatory);
                         }
                     }
