@@ -104,8 +104,8 @@ namespace RALMEFEN.Test.Creation
         public bool IsDimensionOf(UnitType type)
         {
             // Anything that is not a Quantity always passes. For a unitless Amount, Unit is null
-            // and this throws.
-            return (_type != EType.Quantity || ((Amount)Value).Unit.UnitType == type);
+            // and this returns false.
+            return (_type != EType.Quantity || (((Amount)Value).Unit != null && ((Amount)Value).Unit.UnitType == type));
         }
         public bool IsDimensionOf(Unit unit)
         {
