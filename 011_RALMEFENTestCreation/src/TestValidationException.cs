@@ -13,8 +13,7 @@ namespace RALMEFEN.Test.Creation
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
-            // Both fields are written here, but the serialization constructor below does not read
-            // them back, so a round trip leaves the codes empty and the stage null.
+            // Both fields are written here and read back by the serialization constructor below.
             info.AddValue("ErrorCode", this._stageValidationCodes);
             info.AddValue("Stage", this._stage);
         }
@@ -72,7 +71,11 @@ namespace RALMEFEN.Test.Creation
         /// </summary>
         /// <param name="info"></param>
         /// <param name="context"></param>
-        protected TestValidationException(SerializationInfo info, StreamingContext context) : base (info, context) { }
+        protected TestValidationException(SerializationInfo info, StreamingContext context) : base (info, context)
+        {
+            this._stageValidationCodes = (ValidationList)info.GetValue("ErrorCode", typeof(ValidationList));
+            this._stage = (MtmStage)info.GetValue("Stage", typeof(MtmStage));
+        }
 
         public ValidationList ErrorCodes { get { return _stageValidationCodes; } }
         public MtmStage Stage
