@@ -104,7 +104,7 @@ namespace RALMEFEN.GarvoNia.FileSystemDevices
 					object safeValue;
 					try
 					{
-						safeValue = Convert.ChangeType(prop.Value, safeType);
+						safeValue = Convert.ChangeType(prop.Value, safeType, CultureInfo.InvariantCulture);
 					}
 					catch (Exception e)
 					{
