@@ -964,14 +964,13 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
 
 
         /// <summary>
-        /// Assumes every property value is non-null; a null value throws NullReferenceException
-        /// from ToString.
+        /// Every value is sent as its ToString() text, and a null value is sent as null.
         /// </summary>
         protected virtual PropertyResponse[] GetDeviceProperties(IDeviceConfiguration configuration)
         {
             return configuration.Properties.Select(property => new PropertyResponse
             {
-                Property = new KeyValuePair<String, Object>(property.Name, property.Value.ToString())
+                Property = new KeyValuePair<String, Object>(property.Name, property.Value?.ToString())
             }).ToArray();
         }
 

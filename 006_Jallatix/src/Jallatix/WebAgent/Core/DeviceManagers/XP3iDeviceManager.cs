@@ -59,7 +59,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
                         continue;
                     propertyResponses.Add(new PropertyResponse
                     {
-                        Property = new KeyValuePair<string, object>(property.Name, property.Value.ToString())
+                        Property = new KeyValuePair<string, object>(property.Name, property.Value?.ToString())
                     });
                 }
 
