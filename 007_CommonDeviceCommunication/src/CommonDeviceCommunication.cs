@@ -224,7 +224,7 @@ namespace CommonDeviceCommunication
             }
         }
 
-        private string ReadUntilEndOfResponse(List<string> endOfContentIndicators, bool readByLines = true, int timeoutSafety = 0)
+        private string ReadUntilEndOfResponse(List<string> endOfContentIndicators, bool readByLines = true, int timeoutSafety = 0, bool retry = true)
         {
             var dataRead = new StringBuilder();
             bool isDone = false;
@@ -263,9 +263,14 @@ namespace CommonDeviceCommunication
             {
                 // If some data was already read, the read is retried instead of losing it.
                 // Otherwise the input is flushed and an empty string is returned.
-                if (!string.IsNullOrEmpty(dataRead.ToString()))
+                if (retry && !string.IsNullOrEmpty(dataRead.ToString()))
                 {
                     return RetryRead(dataRead, endOfContentIndicators, readByLines, timeoutSafety);
+                }
+                // A resumed read hands back whatever it received so the caller can keep it.
+                if (!retry)
+                {
+                    return dataRead.ToString();
                 }
                 _communication.Flush();
                 Logger.Error(e, "Error while reading until end of response.Could not get any data from com port likely timed out");
@@ -275,8 +280,17 @@ namespace CommonDeviceCommunication
         private string RetryRead(StringBuilder dataRead, List<string> endOfContentIndicators, bool readByLines = true, int timeoutSafety = 0)
         {
             Logger.Info("Timed out when reading Meta data response. Retrying read again");
-            // The read is tried up to three more times, one second apart, when it throws.
-            var retryResult = Policy.Handle<Exception>().WaitAndRetry(3, retryAttempt => TimeSpan.FromSeconds(1)).Execute(() => ReadUntilEndOfResponse(endOfContentIndicators, readByLines, timeoutSafety));
+            // The read is tried up to three more times, one second apart, until an end marker is
+            // reached; the data of every try is kept.
+            var retryResult = new StringBuilder();
+            Policy.Handle<Exception>().WaitAndRetry(3, retryAttempt => TimeSpan.FromSeconds(1)).ExecuteAndCapture(() =>
+            {
+                retryResult.Append(ReadUntilEndOfResponse(endOfContentIndicators, readByLines, timeoutSafety, retry: false));
+                if (!endOfContentIndicators.Exists(i => (dataRead.ToString() + retryResult).Contains(i)))
+                {
+                    throw new TimeoutException("End of response not reached.");
+                }
+            });
             // The retried text is appended to the partial data. The combined text is returned only
             // if it contains an end marker; otherwise the result is an empty string.
             dataRead.Append(retryResult);
