@@ -169,6 +169,8 @@ namespace RALMEFEN.Jallatix.Devices.Test
                 // compared directly.
                 _absoluteStopLimit = limit.ConvertedTo(_stageMachineDrive.DriveLimit.DataSource.Unit);
                 _valueInvoke = GetValueInvoker(_limitDataSource.QuantityType);
+                // Force is read as a magnitude, so its limit is taken as one too.
+                if (_limitDataSource.QuantityType == EQuantity.Force) _absoluteStopLimit = _absoluteStopLimit.Abs();
 
                 // A negative limit means the drive moves downward; a time limit always counts
                 // upward.
