@@ -64,5 +64,24 @@ namespace Jallatix.Tests.Auth
             Assert.False((await _auth.Signin(User, Password)).IsAuthenticated);
             Assert.True((await _auth.Signin(User, "N3w-Secret!")).IsAuthenticated);
         }
+
+        [Fact]
+        public async Task RenewedTokenIsRefreshedAgainAMinuteBeforeItExpires()
+        {
+            // Each refresh is due one minute before expiry: after 1 s.
+            CognitoStandIn.TokenLifetimeSeconds = 61;
+            await SignUpConfirmed();
+            IAuthUser user = await _auth.Signin(User, Password);
+            var tokens = new System.Collections.Generic.HashSet<string> { ((IToken)user).AccessToken };
+            var clock = Stopwatch.StartNew();
+            while (tokens.Count < 3 && clock.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                await Task.Delay(100);
+                tokens.Add(((IToken)user).AccessToken);
+            }
+            // The sign-in token and two refreshes.
+            Assert.Equal(3, tokens.Count);
+            Assert.True(user.IsAuthenticated);
+        }
     }
 }

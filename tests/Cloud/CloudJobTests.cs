@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using ElreFen.ServiceModel.Applications;
 using GarvoNia.Versioning;
+using Jallatix.WebAgent.Core;
 using Jallatix.WebAgent.Objects;
 using AuthDto = Jallatix.WebAgent.Objects.Auth.Auth;
 using Jallatix.WebAgent.Objects.Request;
@@ -122,6 +123,48 @@ namespace Jallatix.Tests.Cloud
             var update = await CheckThenUpdate("device agent_9.2.0.zip", "1.0.0", new byte[] { 9, 9 });
             Assert.False(update.Success);
             Assert.False(File.Exists(update.File ?? ""));
+        }
+
+        [Fact]
+        public async Task UpdateReplacesAnInstallerLeftHalfDownloaded()
+        {
+            const string package = "device agent_9.4.0.zip";
+            var served = Path.Combine(_cloud.Data, "packages", package);
+            File.WriteAllBytes(served, new byte[] { 1, 2, 3 });
+            var installer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RALMEFEN Device Agent", "Installers",
+                Path.GetFileName(new Uri(CloudStandIn.Url + "/packages/" + Uri.EscapeDataString(package)).AbsoluteUri));
+            Directory.CreateDirectory(Path.GetDirectoryName(installer));
+            // An interrupted download.
+            File.WriteAllBytes(installer, new byte[] { 1, 2 });
+            try
+            {
+                await _api.GetAsync(new CheckForUpdate { Version = new SimpleVersion("1.0.0") });
+                var update = await _api.GetAsync(new UpdateDeviceAgent());
+                Assert.True(update.Success, update.ErrorMessage);
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(update.File));
+            }
+            finally
+            {
+                File.Delete(served);
+                File.Delete(installer);
+            }
+        }
+
+        [Fact]
+        public async Task UploadRefusedByTheServerIsReportedAsFailed()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "time,psi\n0,1.5\n");
+            try
+            {
+                // The stand-in answers 404 for a bucket it does not have.
+                Assert.False(await S3Manager.UploadToS3WithUrl(file, CloudStandIn.Url + "/nosuchbucket/log.csv"));
+                Assert.True(await S3Manager.UploadToS3WithUrl(file, CloudStandIn.Url + "/errorlogs/presigned-check.csv"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]

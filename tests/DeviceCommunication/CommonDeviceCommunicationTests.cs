@@ -29,4 +29,20 @@ public class CommonDeviceCommunicationTests
         Assert.Equal("PSI, BAREOU", new Communication(port).SendCommandToDeviceWithMultiLineResponse("?GEU", new List<string> { "EOU" }));
         Assert.Equal("", port.ReadExisting());
     }
+
+    [Fact]
+    public void ReplyThatPausesLongerThanTheReadTimeoutIsStillReadToItsEnd()
+    {
+        var port = new ScriptedCommunication { Device = ScriptedCommunication.Ascii(("?DLD", "Filename: RUN001.csv\r\n")) };
+        var rest = System.Threading.Tasks.Task.Run(async () =>
+        {
+            await System.Threading.Tasks.Task.Delay(1500);
+            port.Feed(Encoding.ASCII.GetBytes("Size: 2048\r\nEnd of MetaData files."));
+        });
+
+        var reply = new Communication(port).SendCommandToDeviceWithMultiLineResponse("?DLD", new List<string> { "End of MetaData files." }, readByLines: false);
+        rest.Wait();
+
+        Assert.Equal("Filename: RUN001.csv\r\nSize: 2048\r\nEnd of MetaData files.", reply);
+    }
 }

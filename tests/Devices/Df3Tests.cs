@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using RALMEFEN.Jallatix.Devices;
 using RALMEFEN.Jallatix.Devices.Enums;
 using RALMEFEN.Jallatix.Devices.Exception;
+using RALMEFEN.Jallatix.Devices.Test;
 using RALMEFEN.Test.Common;
 using StandardUnits;
 using TypedUnits;
@@ -96,5 +97,44 @@ public class Df3Tests
         // Start condition: sub-code 2, category 1 (force), then the value as a float.
         Assert.Contains(Df3Gauge.Frame(0xA1, new byte[] { 2, 1 }.Concat(BitConverter.GetBytes(5f)).ToArray()), port.Written);
         Assert.Equal(Df3Gauge.Frame(0x82), port.Written.Last());
+    }
+
+    [Fact]
+    public void SourceWithoutIdentificationKeepsTheOthersUsable()
+    {
+        var replies = Df3Gauge.Replies();
+        replies[0x62] = new byte[] { 1, 1, 1, 0 };
+        var port = Df3Gauge.Port(replies);
+        var reply = port.Device;
+        // Source 1 answers its identification with "NA", source 2 with its model, serial and unit.
+        port.Device = w => w[1] == 0x47 ? Df3Gauge.Frame(0x47, Encoding.ASCII.GetBytes(w[3] == 2 ? "AfM 1234 N" : "NA")) : reply(w);
+
+        var gauge = new Df3Device("DF3", port);
+
+        Assert.Contains(gauge.AttachedDataSources, s => ((DataSource)s).Id == "2");
+        Assert.Null(gauge.GetMeasurementModule(EDataSource.AxM, EQuantity.Torque));
+    }
+
+    [Fact]
+    public void StopConditionIsReadBackAsTheGaugeStoresIt()
+    {
+        var replies = Df3Gauge.Replies();
+        var gauge = new Df3Device("DF3", Df3Gauge.Port(replies));
+        var configuration = (Df3Configuration)gauge.ReadConfiguration();
+        gauge.Connect();
+
+        // Category 1 (time) followed by 1500 ms as an int, as SetStopCondition writes it.
+        replies[0xA2] = new byte[] { 1 }.Concat(BitConverter.GetBytes(1500)).ToArray();
+        var time = configuration.StopCondition;
+        // A single code byte: 4 is stop on break, 0 is no stop condition.
+        replies[0xA2] = new byte[] { 4 };
+        var onBreak = configuration.StopCondition;
+        replies[0xA2] = new byte[] { 0 };
+        var none = configuration.StopCondition;
+
+        Assert.Equal((true, TestStopCondition.ECondition.DataSource), (time.Enabled, time.StopOn));
+        Assert.Equal(1500.0, time.Value.ConvertedTo(TimeUnits.MilliSecond).Value, 3);
+        Assert.Equal((true, TestStopCondition.ECondition.Break), (onBreak.Enabled, onBreak.StopOn));
+        Assert.Equal((false, TestStopCondition.ECondition.None), (none.Enabled, none.StopOn));
     }
 }

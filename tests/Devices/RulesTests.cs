@@ -74,4 +74,63 @@ public class RulesTests
 
         Assert.Equal(Enumerable.Repeat(10.0, 8), output.Select(r => r.PrimaryLoad.Value));
     }
+
+    [Fact]
+    public void ReadingFilterReplacesTheExtensionSpikeItselfAndNotTheReadingAfterIt()
+    {
+        var output = new BlockingCollection<IReadingPacket>();
+        var filter = new ReadingFilter<IReadingPacket>();
+        // Data source 8 in the map switches on the extension check.
+        filter.Attach(output, new Dictionary<int, IExtendedMeasuringDevice> { [8] = new SimulationDevice(EQuantity.Force) });
+
+        foreach (var mm in new[] { 1.0, 2, 3, 30, 5, 6, 7, 8 })
+            filter.Add(new StagedReadingPacket(new Dictionary<string, Amount>
+            {
+                ["8"] = new Amount(10, ForceUnits.Newton),
+                ["1"] = new Amount(mm, LengthUnits.MilliMeter),
+            }));
+        filter.CompleteAdding();
+
+        // The spike at 30 is interpolated itself; the 5 after it is left as it is.
+        Assert.Equal(new[] { 1.0, 2, 3, 4, 5, 6, 7, 8 }, output.Select(r => r.PrimaryExtension.Value));
+    }
+
+    [Fact]
+    public void RestartedTestDoesNotCarryTheLastRunsStartOffset()
+    {
+        StagedReadingPacket Load(double newton) => new StagedReadingPacket("8", new Amount(newton, ForceUnits.Newton));
+        var test = new Df3Test(new[] { DataSourceDescriptor.PrimaryLoad });
+        test.StartConditionStage.IsEnabled = true;
+        test.StartConditionStage.Value.Value = new Amount(5, ForceUnits.Newton);
+        var processor = test.TestProcessor;
+        processor.Reset();
+        processor.Process(Load(2));
+        processor.Process(Load(6));
+        var afterStart = Load(8);
+        processor.Process(afterStart);
+
+        test.StartConditionStage.IsEnabled = false;
+        processor.Reset();
+        var secondRun = Load(1);
+        processor.Process(secondRun);
+
+        Assert.Equal(6.0, afterStart.DriveOffset.PrimaryLoad.Value);
+        Assert.Null(secondRun.DriveOffset);
+    }
+
+    [Fact]
+    public void TorqueDriveWithANegativeLimitCompletesAtTheLimitMagnitude()
+    {
+        var drive = new Df3Test(new[] { new DataSourceDescriptor(EDataSource.Primary, EQuantity.Torque) }).LimitStage;
+        drive.IsEnabled = true;
+        drive.DriveLimit.Limit.Value = new Amount(-5, TorqueUnits.NewtonMillimeter);
+        var processor = new MtmStageMachineDriveProcessor(drive, null);
+        var completed = new List<IReadingPacket>();
+        processor.Completed += (_, r) => completed.Add(r);
+
+        foreach (var nmm in new[] { 1, 3, 6 })
+            processor.Process(new StagedReadingPacket(((int)EQuantity.Torque).ToString(), new Amount(nmm, TorqueUnits.NewtonMillimeter)));
+
+        Assert.Equal(new[] { 6.0 }, completed.Select(r => r.PrimaryTorque.Value));
+    }
 }

@@ -1,6 +1,8 @@
 using System.IO.Ports;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using RALMEFEN.Communication;
+using RALMEFEN.Devices.Factory;
 using RALMEFEN.Jallatix.Devices;
 using Xunit;
 
@@ -44,5 +46,29 @@ public class TcmTests
         Assert.Equal(1.5, reading.PrimaryLoad.Value);
         Assert.Equal(2.25, reading.PrimaryExtension.Value);
         tcm.Disconnect();
+    }
+
+    [Fact]
+    public void FactoryTestWithAnUnknownNameFailsAtOnceAndSendsNoRunCommand()
+    {
+        using var pty = new PtyPort { Device = PtyPort.Script(("MN?", "A,0\r\nTCM-125S\r\nEOF\r\n"), ("SN?", "A,0\r\n1234\r\nEOF\r\n"), ("*DF2", "A,0\r\n"),
+            ("T?0", "A,0\r\nT0 - Motor Drive\r\nEOF\r\n"), ("T?1", "A,0\r\nN/A\r\nEOF\r\n"), ("*STATE?", "A,0\r\nFACT\r\nEOF\r\n"), ("T!", "N,0\r\n")) };
+        var tcm = new TCMDevice("TCM", Stand(pty));
+        tcm.Connect(false);
+        try
+        {
+            var factoryTest = ((IFactoryConfiguration)tcm.ReadConfiguration()).Test;
+
+            var run = Task.Run(() => factoryTest.RunTest("No Such Test"));
+
+            // Sent as T!-1, the run would wait for a PASS or FAIL line that never comes.
+            Assert.True(run.Wait(15000), "RunTest is still waiting for the result of an unknown test");
+            Assert.False(run.Result);
+            Assert.Equal(0, Count(pty, "T!"));
+        }
+        finally
+        {
+            tcm.Disconnect();
+        }
     }
 }

@@ -81,4 +81,24 @@ public sealed class HpcTests : IDisposable
             Encoding.ASCII.GetString(_hid.Written[i], 4, _hid.Written[i].Length - 5))).Descendants(element).Single().Value;
         Assert.Equal(("30", "YO", "1"), (Sent(0, "Settings", "AutoOffTimeout"), Sent(1, "Settings", "MessageStore"), Sent(2, "User Calibration", "Offset")));
     }
+
+    [Fact]
+    public void DecimalSettingsAreReadTheSameWhateverTheMachinesCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var device = new HpcDevice(new HidCommunication(new RemovableDriveHidConnection
+            {
+                Connection = _hid.DeviceId, VendorId = 0x1FA2, ProductId = 0x3000, FileSystem = new DirectoryInfo(_drive)
+            }));
+            var module = (HpcModuleConfiguration)Assert.Single(device.AttachedDataSources).ReadConfiguration();
+            Assert.Equal((0.5, 1.5), (module.FilterTime, module.CalibrationOffset));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
 }

@@ -144,4 +144,23 @@ public class XP3iTests
     {
         Assert.Equal(DateTime.Parse(expected), DataLogger.DateTimeParser(text, out _));
     }
+
+    [Fact]
+    public void ReplyThatPausesLongerThanTheReadTimeoutIsStillReadToItsEnd()
+    {
+        var port = new ScriptedCommunication { Device = ScriptedCommunication.Ascii(("?DLD", "Filename: RUN001.csv\r\n")) };
+        var communication = new CommonDeviceCommunication(port);
+        // The rest comes after a pause of 0.9 s, longer than the 200 ms read timeout.
+        var rest = System.Threading.Tasks.Task.Run(async () =>
+        {
+            await System.Threading.Tasks.Task.Delay(900);
+            port.Feed(Encoding.ASCII.GetBytes("Size: 2048\r\nEnd of MetaData files."));
+        });
+
+        var reply = communication.SendCommandToDeviceWithMultiLineResponse("?DLD", new List<string> { "End of MetaData files." },
+            readByLines: false, timeoutSafety: 200);
+        rest.Wait();
+
+        Assert.Equal("Filename: RUN001.csv\r\nSize: 2048\r\nEnd of MetaData files.", reply);
+    }
 }
