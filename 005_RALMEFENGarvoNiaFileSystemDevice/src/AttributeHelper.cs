@@ -13,12 +13,12 @@ namespace RALMEFEN.GarvoNia.FileSystemDevices
         /// </summary>
         public static TOut GetConstFieldAttributeValue<T, TOut, TAttribute>(T instance, string fieldName, Func<TAttribute, TOut> valueSelector) where TAttribute : Attribute
         {
-            var prpty = instance.GetType().GetProperty(fieldName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+            var property = instance.GetType().GetProperty(fieldName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
 
-            if (prpty == null)
+            if (property == null)
                 return default(TOut);
 
-            if (prpty.GetCustomAttributes(typeof(TAttribute), true).FirstOrDefault() is TAttribute attribute)
+            if (property.GetCustomAttributes(typeof(TAttribute), true).FirstOrDefault() is TAttribute attribute)
             {
                 return valueSelector(attribute);
             }

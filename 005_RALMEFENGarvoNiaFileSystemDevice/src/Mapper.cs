@@ -22,10 +22,10 @@ namespace RALMEFEN.GarvoNia.FileSystemDevices
 			{
 				// The Configure attribute decides the key name and which configuration section the
 				// property belongs to.
-				var CTAttributeValue = AttributeHelper.GetConstFieldAttributeValue<T,
+				var configureAttribute = AttributeHelper.GetConstFieldAttributeValue<T,
 				   ConfigureAttribute, ConfigureAttribute>(instance, prop.Name, x => x);
-				if (CTAttributeValue.IsSettable && CTAttributeValue.XmlConfigurationType == configurationType)
-					dictionary.Add(string.IsNullOrEmpty(CTAttributeValue.Name) ? prop.Name : CTAttributeValue.Name, (prop.GetValue(instance, null) as IFormattable)?.ToString(null, CultureInfo.InvariantCulture) ?? prop.GetValue(instance, null)?.ToString());
+				if (configureAttribute.IsSettable && configureAttribute.XmlConfigurationType == configurationType)
+					dictionary.Add(string.IsNullOrEmpty(configureAttribute.Name) ? prop.Name : configureAttribute.Name, (prop.GetValue(instance, null) as IFormattable)?.ToString(null, CultureInfo.InvariantCulture) ?? prop.GetValue(instance, null)?.ToString());
 			}
 
 			return dictionary;
@@ -57,14 +57,14 @@ namespace RALMEFEN.GarvoNia.FileSystemDevices
 			var propertyArray = properties.ToArray();
 			foreach (var property in propertyArray)
 			{
-				var CTAttributeValue = AttributeHelper.GetConstFieldAttributeValue<T,
+				var configureAttribute = AttributeHelper.GetConstFieldAttributeValue<T,
 				   ConfigureAttribute, ConfigureAttribute>(instance, property.Name, x => x);
-				var searchName = string.IsNullOrWhiteSpace(CTAttributeValue.Name) ? property.Name : CTAttributeValue.Name;
+				var searchName = string.IsNullOrWhiteSpace(configureAttribute.Name) ? property.Name : configureAttribute.Name;
 				// Dictionary keys match case-insensitively, and the first match wins. A dictionary
 				// key with no matching property is ignored.
-				if (dictionaryValues.Any(x => x.Key.Equals(searchName, StringComparison.InvariantCultureIgnoreCase)) && CTAttributeValue.XmlConfigurationType == configurationType)
+				if (dictionaryValues.Any(x => x.Key.Equals(searchName, StringComparison.InvariantCultureIgnoreCase)) && configureAttribute.XmlConfigurationType == configurationType)
 				{
-					var prop = dictionaryValues.First(x => x.Key.Equals(searchName, StringComparison.InvariantCultureIgnoreCase));
+					var entry = dictionaryValues.First(x => x.Key.Equals(searchName, StringComparison.InvariantCultureIgnoreCase));
 					var propertyType = instance.GetType().GetProperty(property.Name).PropertyType;
 					// Nullable properties are converted to their underlying type, so "5" can fill
 					// an int? property.
@@ -72,13 +72,13 @@ namespace RALMEFEN.GarvoNia.FileSystemDevices
 					object safeValue;
 					try
 					{
-						safeValue = Convert.ChangeType(prop.Value, safeType, CultureInfo.InvariantCulture);
+						safeValue = Convert.ChangeType(entry.Value, safeType, CultureInfo.InvariantCulture);
 					}
 					catch (Exception e)
 					{
 						Logger.Error(e, "Failed to map an XML value. Property: " + searchName + 
 						                " Type: " + safeType +
-						                " Value: " + prop.Value + ".");
+						                " Value: " + entry.Value + ".");
 						// When conversion fails, a value type gets its default. For a reference
 						// type such as string with no parameterless constructor, CreateInstance
 						// throws out of the method.
@@ -98,19 +98,19 @@ namespace RALMEFEN.GarvoNia.FileSystemDevices
 			{
 				if (dictionaryValues.Any(x => x.Key.Equals(property.Name, StringComparison.InvariantCultureIgnoreCase)))
 				{
-					var prop = dictionaryValues.First(x => x.Key.Equals(property.Name, StringComparison.InvariantCultureIgnoreCase));
+					var entry = dictionaryValues.First(x => x.Key.Equals(property.Name, StringComparison.InvariantCultureIgnoreCase));
 					var propertyType = instance.GetType().GetProperty(property.Name).PropertyType;
 					var safeType = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
 					object safeValue;
 					try
 					{
-						safeValue = Convert.ChangeType(prop.Value, safeType, CultureInfo.InvariantCulture);
+						safeValue = Convert.ChangeType(entry.Value, safeType, CultureInfo.InvariantCulture);
 					}
 					catch (Exception e)
 					{
 						Logger.Error(e, "Failed to map an XML value. Property: " + property.Name + 
 						                " Type: " + safeType +
-						                " Value: " + prop.Value + ".");
+						                " Value: " + entry.Value + ".");
 						safeValue = Activator.CreateInstance(safeType); // getting a default value, some values that came in 'text' format were crashing the application.
 					}
 					

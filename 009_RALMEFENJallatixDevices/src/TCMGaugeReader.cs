@@ -43,9 +43,9 @@ namespace RALMEFEN.Jallatix.Devices
                                     {
                                         // Stream frames carry time in ms at index 0, force at
                                         // index 1 and position at index 2.
-                                        object[] sval = (object[])modbusCommandResponse.Data;
-                                        var time = new Amount(Convert.ToUInt32(sval[0]), TimeUnits.MilliSecond);
-                                        var force = new Amount(Convert.ToSingle(sval[1]), modbusDevice.GaugeBaseUnit);
+                                        object[] frameValues = (object[])modbusCommandResponse.Data;
+                                        var time = new Amount(Convert.ToUInt32(frameValues[0]), TimeUnits.MilliSecond);
+                                        var force = new Amount(Convert.ToSingle(frameValues[1]), modbusDevice.GaugeBaseUnit);
                                         var readings = new KeyValuePair<string, Amount>[]
                                         {
                                             new KeyValuePair<string, Amount>(MeasurementBase.TimeIdentifier, time),
@@ -55,7 +55,7 @@ namespace RALMEFEN.Jallatix.Devices
 
                                         if (pidDevice != null)
                                         {
-                                            var position = new Amount(Convert.ToSingle(sval[2]), pidDevice.GaugeBaseUnit);
+                                            var position = new Amount(Convert.ToSingle(frameValues[2]), pidDevice.GaugeBaseUnit);
                                             _lastReading.Readings.Add(pidDevice.DataSourceDescriptorId, position);
                                         }
                                         Logger.Trace(_lastReading.ToString);

@@ -410,23 +410,23 @@ namespace RALMEFEN.Test.Creation
         /// <summary>
         /// Utility function : to generate a name based on a stage number
         /// </summary>
-        /// <param name="stageNUmber"></param>
+        /// <param name="stageNumber"></param>
         /// <returns></returns>
-        static internal String StageLabel(Byte stageNUmber)
+        static internal String StageLabel(Byte stageNumber)
         {
-            return String.Format("Stagelabel{0}", stageNUmber);
+            return String.Format("Stagelabel{0}", stageNumber);
         }
 
         /// <summary>
         /// Utility function : to generate a name based on a stage number
         /// </summary>
-        /// <param name="stageNUmber"></param>
+        /// <param name="stageNumber"></param>
         /// <returns></returns>
-        static internal String StageName(Byte stageNUmber)
+        static internal String StageName(Byte stageNumber)
         {
             // Lower-case "stage" prefix; it differs from StageLabel, which uses "Stagelabel", so
             // the two names never collide.
-            return String.Format("stage{0}", stageNUmber);
+            return String.Format("stage{0}", stageNumber);
         }
 
         /// <summary>

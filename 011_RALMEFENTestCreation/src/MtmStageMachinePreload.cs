@@ -54,10 +54,10 @@ namespace RALMEFEN.Test.Creation
             }
             else
             {
-                EStageValidation eStageValidation = Load.Validate();
-                if (eStageValidation != EStageValidation.StageOK)
+                EStageValidation loadValidation = Load.Validate();
+                if (loadValidation != EStageValidation.StageOK)
                 {
-                    validationList.Add(eStageValidation);
+                    validationList.Add(loadValidation);
                 }
             }
             if (Speed == null)
@@ -66,18 +66,18 @@ namespace RALMEFEN.Test.Creation
             }
             else
             {
-                EStageValidation eStageValidation2 = Speed.Validate();
-                if (eStageValidation2 != EStageValidation.StageOK)
+                EStageValidation speedValidation = Speed.Validate();
+                if (speedValidation != EStageValidation.StageOK)
                 {
-                    validationList.Add(eStageValidation2);
+                    validationList.Add(speedValidation);
                 }
             }
             if (CrossheadLimit != null)
             {
-                EStageValidation eStageValidation3 = CrossheadLimit.Validate();
-                if (eStageValidation3 != EStageValidation.StageOK)
+                EStageValidation crossheadLimitValidation = CrossheadLimit.Validate();
+                if (crossheadLimitValidation != EStageValidation.StageOK)
                 {
-                    validationList.Add(eStageValidation3);
+                    validationList.Add(crossheadLimitValidation);
                 }
             }
             // Null and empty both count as no variable, so only a non-empty name is checked.

@@ -895,9 +895,9 @@ namespace RALMEFEN.Devices.XP3i.Commands
                 Logger.Info($"Setting cal WARNING date.Cal due date:{dateDue}, Cal warning date:{dateWarning}. Difference:{warningDateDifferenceInDays} days");
 
                 var command = $"{"!CWDT"} {dateWarning:yyyyMMdd}";
-                (string commandSent2, string response2) = SendCommand(command);
+                (string warningCommandSent, string warningResponse) = SendCommand(command);
 
-                return new CommandResponse {Command = commandSent2, Response = response2, Success = ValidateCommand(response2)};
+                return new CommandResponse {Command = warningCommandSent, Response = warningResponse, Success = ValidateCommand(warningResponse)};
             }
             catch (Exception e)
             {
@@ -1306,8 +1306,8 @@ namespace RALMEFEN.Devices.XP3i.Commands
             var command = "!RCL";
             try
             {
-                var command2 = ToCommand(command, password);
-                var response = _commonDeviceCommunication.QueryResponses(command2,0,"havePassword");
+                var commandWithPassword = ToCommand(command, password);
+                var response = _commonDeviceCommunication.QueryResponses(commandWithPassword,0,"havePassword");
                 if (!ValidateCommand(response))
                 {
                     errorMessage = "Could not unlock configuration settings. Response:" + response;

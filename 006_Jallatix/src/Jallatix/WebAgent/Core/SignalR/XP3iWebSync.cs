@@ -486,9 +486,9 @@ internal class XP3iWebSync : SignalrClient
                 return; // if we cannot find the device or its not the right device hoe out
 
             var device = deviceInfo.Device as XP3i;
-            PasswordCheck responce = device.ValidatePassword(properties);
-            success = responce.ValidPassword;
-            lockedGauge = responce.GaugeLocked;
+            PasswordCheck passwordCheck = device.ValidatePassword(properties);
+            success = passwordCheck.ValidPassword;
+            lockedGauge = passwordCheck.GaugeLocked;
 
         }
         catch (Exception ex)
