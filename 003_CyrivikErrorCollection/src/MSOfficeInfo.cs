@@ -29,7 +29,7 @@ namespace Cyrivik.ErrorCollection
             {
                 if (GetComponentPath(sb, (MSOfficeApp)Enum.Parse(typeof(MSOfficeApp), str), true) != null)
                 {
-                    strComponentpath = GetComponentPath(sb, (MSOfficeApp)Enum.Parse(typeof(MSOfficeApp), str), true).ToString();
+                    strComponentpath = GetComponentPath(sb, (MSOfficeApp)Enum.Parse(typeof(MSOfficeApp), str), true);
                 }
                 else
                 {
@@ -56,26 +56,26 @@ namespace Cyrivik.ErrorCollection
 
         private static void ListSpecificOfficeVersion(StringBuilder sb, MSOfficeApp MsApplication)
         {
-            string strExcel7VersionPath = null;
+            string strComponentpath = null;
             // With blnFullPath false this writes only the folder; a null path appends nothing and
             // leaves an empty line.
             AppendText(sb, GetComponentPath(sb, (MsApplication), false));
             if (GetComponentPath(sb, (MsApplication), true) != null)
             {
-                strExcel7VersionPath = GetComponentPath(sb, (MsApplication), true).ToString();
+                strComponentpath = GetComponentPath(sb, (MsApplication), true);
             }
             else
             {
-                strExcel7VersionPath = "Not Found Err.";
+                strComponentpath = "Not Found Err.";
             }
 
-            if (File.Exists(strExcel7VersionPath.ToUpper()))
+            if (File.Exists(strComponentpath.ToUpper()))
             {
 
-                System.Diagnostics.FileVersionInfo MyFileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(strExcel7VersionPath.ToUpper());
+                System.Diagnostics.FileVersionInfo MyFileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(strComponentpath.ToUpper());
 
                 AppendText(sb, "\t" + GetVersionsString((MsApplication)));
-                AppendText(sb, "App Path Full = " + strExcel7VersionPath.ToUpper());
+                AppendText(sb, "App Path Full = " + strComponentpath.ToUpper());
                 AppendText(sb, "App Exists: " + MyFileVersionInfo.ToString());
 
             }
@@ -96,11 +96,11 @@ namespace Cyrivik.ErrorCollection
         /// </summary>
         private static int GetVersionsID(StringBuilder sb, MSOfficeApp app)
         {
-            string my_MSApplicationType = Enum.GetName(typeof(MSOfficeApp), app);
-            my_MSApplicationType = my_MSApplicationType.Replace("_", ".");
+            string progId = Enum.GetName(typeof(MSOfficeApp), app);
+            progId = progId.Replace("_", ".");
             RegistryKey RK = null;
 
-            RK = Registry.LocalMachine.OpenSubKey("Software\\Classes\\" + my_MSApplicationType + "\\CurVer", false);
+            RK = Registry.LocalMachine.OpenSubKey("Software\\Classes\\" + progId + "\\CurVer", false);
             if (RK == null)
             {
                 return 0;
@@ -110,7 +110,7 @@ namespace Cyrivik.ErrorCollection
                 string CurVers = Convert.ToString(RK.GetValue("", null, RegistryValueOptions.None));
                 AppendText(sb, CurVers);
                 RK.Close();
-                CurVers = CurVers.Replace(my_MSApplicationType, "");
+                CurVers = CurVers.Replace(progId, "");
                 CurVers = CurVers.Replace(".", "");
                 return Convert.ToInt32(CurVers);
             }
@@ -119,11 +119,11 @@ namespace Cyrivik.ErrorCollection
 
         private static string GetVersionsString(MSOfficeApp app)
         {
-            string my_MSApplicationType = Enum.GetName(typeof(MSOfficeApp), app);
-            my_MSApplicationType = my_MSApplicationType.Replace("_", ".");
+            string progId = Enum.GetName(typeof(MSOfficeApp), app);
+            progId = progId.Replace("_", ".");
             RegistryKey RK = null;
 
-            RK = Registry.LocalMachine.OpenSubKey("Software\\Classes\\" + my_MSApplicationType + "\\CurVer", false);
+            RK = Registry.LocalMachine.OpenSubKey("Software\\Classes\\" + progId + "\\CurVer", false);
             if (RK == null)
             {
                 return "No version detected.";
@@ -132,7 +132,7 @@ namespace Cyrivik.ErrorCollection
             {
                 string CurVers = Convert.ToString(RK.GetValue("", null, RegistryValueOptions.None));
                 RK.Close();
-                CurVers = CurVers.Replace(my_MSApplicationType, "");
+                CurVers = CurVers.Replace(progId, "");
                 CurVers = CurVers.Replace(".", "");
                 // A number no MSOfficeVersion member has, or a remainder that is no number, gives
                 // null, so the report line then ends after the tab.
@@ -174,7 +174,7 @@ namespace Cyrivik.ErrorCollection
             // null and ToUpper throws.
             exefilename = exefilename.ToUpper();
 
-            RegistryKey RCUser = (RegistryKey)Registry.CurrentUser;
+            RegistryKey RCUser = Registry.CurrentUser;
 
             // A missing key or value makes GetValue return null, and the resulting exception is
             // swallowed so the HKLM lookup still runs.
@@ -192,7 +192,7 @@ namespace Cyrivik.ErrorCollection
             {
             }
 
-            RegistryKey RCMachine = (RegistryKey)Registry.LocalMachine;
+            RegistryKey RCMachine = Registry.LocalMachine;
             // HKLM is consulted only when the current user's entry gave no path.
             if (string.IsNullOrEmpty(componentPath))
             {
