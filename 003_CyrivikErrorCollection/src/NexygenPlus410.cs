@@ -17,8 +17,7 @@ namespace Cyrivik.ErrorCollection
                 // Typically resolves to C:\ProgramData, giving C:\ProgramData\Zenletix Instruments
                 // Ltd\NexygenPlus.
                 string f = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
-                string dataFolder = Path.Combine(f, "Zenletix Instruments Ltd\\NexygenPlus");
-                return dataFolder;
+                return Path.Combine(f, "Zenletix Instruments Ltd\\NexygenPlus");
             }
         }
 

@@ -153,8 +153,7 @@ namespace RALMEFEN.Jallatix.Devices
                 Logger.Debug("Trying to collect and parse NonReadingData");
                 var data = Communication.ReadExisting();
                 Logger.Info($"NonReading data received: {ticks}-{data}");
-                var processed = OnBreakOrLimitDetect(data);
-                return processed;
+                return OnBreakOrLimitDetect(data);
             }
             catch (TimeoutException ex)
             {

@@ -107,7 +107,7 @@ namespace RALMEFEN.Jallatix.Devices
             await Task.Factory.StartNew(() =>
             {
                 // to filter matching devices from GetPortNames()
-                IEnumerable<string> comPorts = GetPortNames("1FA2", Df3Device.PID).Keys;
+                IEnumerable<string> comPorts = GetPortNames(Df3Device.VID, Df3Device.PID).Keys;
                 // Excluded names are removed, so ports already in use are not opened again.
                 if (excludeDevices != null && excludeDevices.Any())
                     comPorts = comPorts.Except(excludeDevices);

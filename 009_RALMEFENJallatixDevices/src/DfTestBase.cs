@@ -373,7 +373,7 @@ namespace RALMEFEN.Jallatix.Devices
                     (_measuringDevice as TCMDevice)?.SetMode(TcmMode);
 
                     _logger.Debug("Start data collection...");
-                    ((DataSourceMeasurement)_measuringDevice.Measurement).StartDataCollection(Convert.ToDouble((1000.0 / DataRateStage.ReadingsPerSecond)));
+                    ((DataSourceMeasurement)_measuringDevice.Measurement).StartDataCollection(1000.0 / DataRateStage.ReadingsPerSecond);
                 }
                 else
                 {

@@ -217,8 +217,7 @@ public class ModbusCommand<T> : DeviceCommand, ICommandExecute<ICommunication> w
         // from a successful read.
         if (responsePayload == null)
         {
-            var result = new ModbusCommandResponse<T>(null, this) { Exception = new System.Exception("No response for the command") };
-            return result;
+            return new ModbusCommandResponse<T>(null, this) { Exception = new System.Exception("No response for the command") };
         }
         var rawData = new ByteBlock(responsePayload);
         return ParseData(rawData, dataLength, _commandAttribute != null ? _accessType : EAccess.Set, _commandAttribute?.TypeCodes, _commandAttribute?.Length ?? default);

@@ -40,7 +40,7 @@ public class ModbusCommandBuilder<T> : ICommandBuilder, ICommandExecute<ICommand
     {
         // The device must implement IAddressable<int>, and command must be a boxed T, or the cast
         // throws InvalidCastException.
-        return new ModbusCommand<T>(Convert.ToInt32(((IAddressable<int>)Device).Address), (T)command, access, data, optionalParam);
+        return new ModbusCommand<T>(((IAddressable<int>)Device).Address, (T)command, access, data, optionalParam);
     }
 
     public IResponse Execute(ICommand command)

@@ -79,7 +79,7 @@ namespace RALMEFEN.Jallatix.Devices
             Logger.Debug("Begin scanning of TCM Devices...");
             await Task.Factory.StartNew(() =>
             {
-                IEnumerable<string> ports = GetPortNames("1FA2", "4003").Keys;
+                IEnumerable<string> ports = GetPortNames(TCMDevice.VID, TCMDevice.PID).Keys;
                 if (excludeDevices != null && excludeDevices.Any())
                 {
                     // Excluded entries are compared as port names.

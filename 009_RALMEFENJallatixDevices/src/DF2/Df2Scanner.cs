@@ -110,7 +110,7 @@ namespace RALMEFEN.Jallatix.Devices.DF2
                  {
                      // A failure here only leaves the lookup empty, so every port is then treated
                      // as non-USB and scanning goes on.
-                     df2Ports = GetPortNames( VID, "6001" );
+                     df2Ports = GetPortNames( VID, Df2Device.PID );
                  }
                  catch ( System.Exception e )
                  {

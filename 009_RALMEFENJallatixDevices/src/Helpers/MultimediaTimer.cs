@@ -155,7 +155,7 @@ public class MultimediaTimer : IDisposable
             Enabled = false;
             // AutoReset picks periodic or one-shot mode; TIME_CALLBACK_FUNCTION is 0, so it adds
             // nothing to the flags.
-            var ev = (int)(0 | (AutoReset ? (int)fuEvent.TIME_PERIODIC : (int)fuEvent.TIME_ONESHOT));
+            var ev = (int)fuEvent.TIME_CALLBACK_FUNCTION | (AutoReset ? (int)fuEvent.TIME_PERIODIC : (int)fuEvent.TIME_ONESHOT);
             // A resolution of 0 asks the native timer for the finest resolution it can give.
             id = NativeMethods.timeSetEvent(Interval, 0, timerCallback, UIntPtr.Zero, (uint)ev);
             // A zero id means the native call failed and no timer exists, so Enabled stays false.

@@ -48,7 +48,7 @@ internal class SimulatedMeasurement : MeasurementBase
 			    _timer?.Stop();
 			    // Buffer holds about 100 divided by interval readings: an interval of 10 gives 10,
 			    // and an interval above 200 gives 1 after the floor below.
-			    var size =	Convert.ToInt32((double)(100 / interval));
+			    var size =	Convert.ToInt32(100 / interval);
 			    ReadingBufferSize = size > 1 ? size : 1;
 			    UseGaugeBreakDetection = true;
 			    if (IsPrimary)

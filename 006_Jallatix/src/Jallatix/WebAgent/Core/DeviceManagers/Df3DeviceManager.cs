@@ -469,8 +469,7 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
             desTs["General"]["RdgFilter"] = newTs["General"]["RdgFilter"];
             desTs["General"]["PeakFilter"] = newTs["General"]["PeakFilter"];
             desTs["General"]["ZeroDef"] = newTs["General"]["ZeroDef"];
-            var data = JsonConvert.SerializeObject(desTs, Formatting.Indented);
-            return data;
+            return JsonConvert.SerializeObject(desTs, Formatting.Indented);
         }
 
         private static void ConvertLang(dynamic settingStream)

@@ -88,8 +88,7 @@ namespace Jallatix.WebAgent.Core.Service
             try
             {
                 Authentication.IAuthentication._currentAuthManager.AlertChange();
-                var response = await Authentication.IAuthentication._currentAuthManager.GetUserApplicationData(request.ApplicationName);
-                return response;
+                return await Authentication.IAuthentication._currentAuthManager.GetUserApplicationData(request.ApplicationName);
             }
             catch (Exception ex)
             {
