@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using ElreFen.ServiceModel.Applications;
 using GarvoNia.Versioning;
+using Jallatix.Tests.Agent;
 using Jallatix.WebAgent.Core;
 using Jallatix.WebAgent.Objects;
 using AuthDto = Jallatix.WebAgent.Objects.Auth.Auth;
@@ -20,7 +21,7 @@ namespace Jallatix.Tests.Cloud
     [Collection("Agent")]
     public class CloudJobTests : IClassFixture<CloudStandIn>, IClassFixture<PluggedXp3i>
     {
-        private const string Agent = "http://localhost:5870";
+        private const string Agent = AgentHost.Url;
         private readonly CloudStandIn _cloud;
         private readonly PluggedXp3i _xp3i;
         private readonly JsonServiceClient _api = new JsonServiceClient(Agent) { Timeout = TimeSpan.FromSeconds(30) };

@@ -11,7 +11,7 @@ namespace Jallatix.Tests.Cloud
     public sealed class PluggedXp3i : IDisposable
     {
         private readonly DeviceStandIns _standIns = new DeviceStandIns("--xp3i");
-        private readonly JsonServiceClient _api = new JsonServiceClient("http://localhost:5870") { Timeout = TimeSpan.FromSeconds(60) };
+        private readonly JsonServiceClient _api = new JsonServiceClient(AgentHost.Url) { Timeout = TimeSpan.FromSeconds(60) };
         public readonly DeviceInfo Device;
 
         public PluggedXp3i()
