@@ -3,7 +3,7 @@ using Amazon.CognitoIdentityProvider;
 using NLog;
 using RALMEFEN.Auth;
 
-// 001 reports the session's issue/expiry times and sign-in refusals in its log: show that log on the console.
+// RALMEFEN.Auth reports the session's issue/expiry times and sign-in refusals in its log: show that log on the console.
 LogManager.Setup().LoadConfiguration(c => c.ForLogger().FilterMinLevel(LogLevel.Debug)
     .WriteToConsole("  log: ${message}${onexception: (${exception:format=Message})}"));
 

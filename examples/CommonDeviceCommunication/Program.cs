@@ -1,4 +1,4 @@
-// Example for 007: commands to a stand-in XP3i on its pseudo-terminal through CommonDeviceCommunication; the port is
+// Example for CommonDeviceCommunication: commands to a stand-in XP3i on its pseudo-terminal through CommonDeviceCommunication; the port is
 // the one given, else the XP3i that WMI (its stand-in) lists.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Example for 004's WindowsServiceController: finds the "RALMEFEN Device Agent" service and starts it with sc.exe (the
+// Example for Jallatix.WebAgent.Service's WindowsServiceController: finds the "RALMEFEN Device Agent" service and starts it with sc.exe (the
 // service manager's stand-ins: stubs/ServiceProcess, with its sc.exe on PATH).
 using System;
 using System.Threading;

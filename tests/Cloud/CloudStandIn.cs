@@ -8,7 +8,7 @@ using System.Threading;
 namespace Jallatix.Tests.Cloud
 {
     /// <summary>
-    /// Starts stubs/CloudStandIn on port 5880 (where 004's app config points) with a temporary data folder
+    /// Starts stubs/CloudStandIn on port 5880 (where Jallatix.WebAgent.Service's app config points) with a temporary data folder
     /// holding its settings and packages, and kills that process (by its id) when disposed.
     /// </summary>
     public sealed class CloudStandIn : IDisposable

@@ -5,7 +5,7 @@ using Jallatix.Tests.Devices;
 using Xunit;
 using Communication = Cdc::CommonDeviceCommunication.CommonDeviceCommunication;
 
-// 007's namespace bears its class's name; its reference has the alias Cdc so that the name does not hide 002's class
+// CommonDeviceCommunication's namespace bears its class's name; its reference has the alias Cdc so that the name does not hide RALMEFEN.Devices.XP3i's class
 // of the same name in the other tests.
 namespace Jallatix.Tests.DeviceCommunication;
 
