@@ -75,10 +75,18 @@ public class OAuthAuthentication : IAuthentication
             InvokeAuthChanged(this);
         }
 
+        // If login failed an empty token is written.
+        await StoreRefreshToken();
+
+        return IsAuthenticated;
+    }
+
+    private async Task StoreRefreshToken()
+    {
         try
         {
             // Only the refresh token is persisted, encrypted twice: by DataEncryptor and then by
-            // the file system; if login failed an empty token is written.
+            // the file system.
             await File.WriteAllTextAsync(_authFile, DataEncryptor.Encrypt(_tokenStorage.RefreshToken));
             File.Encrypt(_authFile);
         }
@@ -86,8 +94,6 @@ public class OAuthAuthentication : IAuthentication
         {
             LogManager.GetCurrentClassLogger().Error(e, "Could not store refresh token for later use.");
         }
-
-        return IsAuthenticated;
     }
 
     public void CleanUpUser()
@@ -168,15 +174,7 @@ public class OAuthAuthentication : IAuthentication
             if (!string.IsNullOrEmpty(refreshTokenResult.RefreshToken))
             {
                 _tokenStorage.RefreshToken = refreshTokenResult.RefreshToken;
-                try
-                {
-                    await File.WriteAllTextAsync(_authFile, DataEncryptor.Encrypt(_tokenStorage.RefreshToken));
-                    File.Encrypt(_authFile);
-                }
-                catch (Exception e)
-                {
-                    LogManager.GetCurrentClassLogger().Error(e, "Could not store refresh token for later use.");
-                }
+                await StoreRefreshToken();
             }
         }
     }
