@@ -16,7 +16,6 @@ namespace RALMEFEN.Auth
         private readonly string _userPoolId;
         private IAuthUser _user;
         private System.Threading.Timer _timer;
-        private string _refreshId;
 
         public Auth(string clientId, string userPoolId, string regionSystemName)
             : this(clientId, userPoolId, RegionEndpoint.GetBySystemName(regionSystemName))
@@ -53,9 +52,7 @@ namespace RALMEFEN.Auth
                 // as failure and yields null.
                 if (authResponse.AuthenticationResult != null)
                 {
-                    // The refresh token is also kept in a field; later refreshes build a new
-                    // session from the refreshed user's own refresh token.
-                    _refreshId = user.SessionTokens.RefreshToken;
+                    // Later refreshes build a new session from this user's own refresh token.
                     return user;
                 }
             }
