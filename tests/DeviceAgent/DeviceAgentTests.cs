@@ -89,6 +89,15 @@ namespace Jallatix.Tests.DeviceAgent
             Assert.Contains("T0 PASS", motorDrive);
         }
 
+        [Fact(Timeout = 120000)]
+        public async Task GetSystemFile_reads_a_gauge_file_only_with_the_admin_password()
+        {
+            var df3 = await Gauge("DF3");
+            var manager = _agent.Api.DeviceManagers.OfType<Df3DeviceManager>().Single();
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => manager.GetSystemFile(df3, "wrong", "cfg/df3cfg.json"));
+            Assert.StartsWith("{\"General\":", await manager.GetSystemFile(df3, "1234", "cfg/df3cfg.json"));
+        }
+
         /// <summary>A DfuSe file whose image starts with its version text, for the gauge's boot loader.</summary>
         private static byte[] DfuSe(string version, ushort pid) => XP3iAgent.XP3iAgentTests.DfuSe(0x08000000,
             Encoding.ASCII.GetBytes(version + "\0").Concat(Enumerable.Range(0, 3000).Select(i => (byte)i)).ToArray(), pid);

@@ -393,7 +393,9 @@ namespace Jallatix.WebAgent.Core.DeviceManagers
             if (device is Df3Device df3Device)
             {
                 device.Connect();
+                df3Device.DeviceOperations.DeviceAccess.EnableSecurity(true, EDf3User.Admin.ToString(), password);
                 var content = df3Device.DeviceOperations.Read(fileName);
+                df3Device.DeviceOperations.DeviceAccess.EnableSecurity(false, EDf3User.Admin.ToString(), string.Empty);
                 device.Disconnect();
                 return content;
             }
