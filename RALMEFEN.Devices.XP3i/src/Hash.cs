@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -17,9 +18,9 @@ namespace RALMEFEN.Devices.XP3i
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// The input is EndTime in current-culture text, followed by Size and the serial number.
-        /// That culture dependence changes the hash from one machine to another. A failure returns
-        /// an empty list rather than throwing.
+        /// The input is EndTime in invariant-culture text, followed by Size and the serial number,
+        /// so the hash is the same on every machine. A failure returns an empty list rather than
+        /// throwing.
         /// </summary>
         public List<HashInfo> MakeHash(LogDataToHash data)
         {
@@ -27,7 +28,7 @@ namespace RALMEFEN.Devices.XP3i
             {
                 Logger.Info($"Creating hash for log:{data.Log.Name}. SN:{data.SerialNumber}");
                 var selectedAlgorithm = "SHA256";
-                var metaDataToHash = data.Log.EndTime + data.Log.Size.ToString() + data.SerialNumber;
+                var metaDataToHash = data.Log.EndTime?.ToString(CultureInfo.InvariantCulture) + data.Log.Size.ToString() + data.SerialNumber;
                 
                 return new List<HashInfo>()
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -39,11 +40,22 @@ public class XP3iTests
     public void LogsAreListedWithTheirHashAndOneIsDownloadedIntoItsFile()
     {
         using var gauge = new Xp3iGauge();
-        var xp3i = new Xp3iDevice(gauge.Port);
+        // The hash is the same whatever the machine's culture.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        Xp3iDevice xp3i;
+        try
+        {
+            xp3i = new Xp3iDevice(gauge.Port);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
 
         var log = Assert.Single(xp3i.Logs);
         Assert.Equal(("RUN001.csv", new DateTime(2025, 3, 5, 10, 7, 0), 2048, 720), (log.Name, log.EndTime, log.Size, log.NumberOfSamples));
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(log.EndTime + "2048" + gauge.Serial)));
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("03/05/2025 10:07:00" + "2048" + gauge.Serial)));
         Assert.Equal(("SHA256", hash), (log.HashInfo[0].AlgoIdentifier, log.HashInfo[0].HashValue));
 
         Assert.True(xp3i.DownloadLog(gauge.Serial, "RUN001.csv"));
