@@ -157,9 +157,8 @@ internal class XP3iWebSync : SignalrClient
             if (!HaveDeviceConnected(devices))
                 return;
 
-            // All scanned devices are listed, active or not, and every one is labelled with the
-            // XP3I series.
-            var list = devices.Select(device => new ConnectedDevice()
+            // Only the active XP devices are listed, each labelled with the XP3I series.
+            var list = devices.Where(device => device.IsActive && CrystalControlWebUtility.IsXpDevice(device)).Select(device => new ConnectedDevice()
             {
                 SerialNumber = device.SerialNo,
                 Series = ModelShortName,
