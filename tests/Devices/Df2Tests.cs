@@ -21,7 +21,7 @@ public class Df2Tests
     }
 
     [Fact]
-    public void PeakModeIsSetFromDataCollectionMode()
+    public void PeakModeIsSetFromDataCollectionModeAndReadBack()
     {
         // A DF2 force gauge: F toggles data collection (DC) mode, leaving it for N-MODE; P steps
         // N -> TP -> CP -> N outside DC mode; S reports the mode.
@@ -48,5 +48,9 @@ public class Df2Tests
 
         Assert.False(dataCollection);
         Assert.Equal("CP-MODE", modes[mode]);
+        Assert.Equal("CompressionPeak", ((Df2Measurement)gauge.Measurement).GetCurrentMode());
+        // A mode outside the peak list is not read as one.
+        dataCollection = true;
+        Assert.Throws<System.Exception>(() => ((Df2Measurement)gauge.Measurement).GetCurrentMode());
     }
 }

@@ -385,8 +385,13 @@ namespace RALMEFEN.Jallatix.Devices.DF2
                 currentOperatingMode = Regex.Replace(currentOperatingMode, @"\t|\n|\r", "");
             }
             // The position in the peak mode list is cast to EMode, so the list order must match
-            // the EMode values. An unknown mode gives -1, and a null reply throws here.
-            var mode = ((EMode)GetPeakModes().ToList().IndexOf(currentOperatingMode.Trim())).ToString();
+            // the EMode values. No reply or a mode outside the list throws.
+            var index = GetPeakModes().ToList().IndexOf(currentOperatingMode?.Trim());
+            if (index == -1)
+            {
+                throw new System.Exception("Device is in unknown operating MODE.");
+            }
+            var mode = ((EMode)index).ToString();
             return mode;
         }
 
